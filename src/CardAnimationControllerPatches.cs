@@ -85,8 +85,6 @@ static class CardAnimationControllerPatches
 
 	[HarmonyPostfix]
 	[HarmonyPatch(nameof(CardAnimationController.SetCardRendererFlipped))]
-	[HarmonyPatch(typeof(DiskCardAnimationController), nameof(DiskCardAnimationController.SetCardRendererFlipped))]
-	[HarmonyPatch(typeof(GravestoneCardAnimationController), nameof(GravestoneCardAnimationController.SetCardRendererFlipped))]
 	static void SetCardRendererFlipped(CardAnimationController __instance, bool flipped)
 	{
 		// Sync card states... The card animation controller only syncs state to the renderer, so it doesn't hold state by itself. We do need the state to persist.
@@ -97,6 +95,15 @@ static class CardAnimationControllerPatches
 			return;
 		manager.flipped = flipped;
 	}
+
+	// Harmony patches one target per patch method, so each override gets its own postfix.
+	[HarmonyPostfix]
+	[HarmonyPatch(typeof(DiskCardAnimationController), nameof(DiskCardAnimationController.SetCardRendererFlipped))]
+	static void SetDiskCardRendererFlipped(CardAnimationController __instance, bool flipped) => SetCardRendererFlipped(__instance, flipped);
+
+	[HarmonyPostfix]
+	[HarmonyPatch(typeof(GravestoneCardAnimationController), nameof(GravestoneCardAnimationController.SetCardRendererFlipped))]
+	static void SetGravestoneCardRendererFlipped(CardAnimationController __instance, bool flipped) => SetCardRendererFlipped(__instance, flipped);
 
 	[HarmonyPostfix]
 	[HarmonyPatch(nameof(CardAnimationController.FakeFlipFacedown))]
@@ -314,8 +321,6 @@ static class CardAnimationControllerPatches
 
 	[HarmonyPostfix]
 	[HarmonyPatch(typeof(DiskCardAnimationController), nameof(DiskCardAnimationController.PlayDeathAnimation))]
-	[HarmonyPatch(typeof(GravestoneCardAnimationController), nameof(GravestoneCardAnimationController.PlayDeathAnimation))]
-	[HarmonyPatch(typeof(WizardCardAnimationController), nameof(WizardCardAnimationController.PlayDeathAnimation))]
 	static void PlayDeathAnimation(CardAnimationController __instance, bool playSound = true)
 	{
 		// When a paper helper is found, this hides the fish hook, stops the stats layer bending
@@ -333,6 +338,14 @@ static class CardAnimationControllerPatches
 			paper.deathAnimationStarted = true;
 		}
 	}
+
+	[HarmonyPostfix]
+	[HarmonyPatch(typeof(GravestoneCardAnimationController), nameof(GravestoneCardAnimationController.PlayDeathAnimation))]
+	static void PlayGravestoneDeathAnimation(CardAnimationController __instance, bool playSound = true) => PlayDeathAnimation(__instance, playSound);
+
+	[HarmonyPostfix]
+	[HarmonyPatch(typeof(WizardCardAnimationController), nameof(WizardCardAnimationController.PlayDeathAnimation))]
+	static void PlayWizardDeathAnimation(CardAnimationController __instance, bool playSound = true) => PlayDeathAnimation(__instance, playSound);
 
 	[HarmonyPostfix]
 	[HarmonyPatch(nameof(CardAnimationController.PlayPermaDeathAnimation))]
@@ -510,7 +523,6 @@ static class CardAnimationControllerPatches
 
 	[HarmonyTranspiler]
 	[HarmonyPatch(typeof(GravestoneCardAnimationController), nameof(GravestoneCardAnimationController.PlayDeathAnimation))]
-	[HarmonyPatch(typeof(GravestoneCardAnimationController), "<PlayDeathAnimation>b__10_0")]
 	static IEnumerable<CodeInstruction> GravestonePlayDeathAnimation(IEnumerable<CodeInstruction> instructions)
 	{
 		MethodInfo method1 = AccessTools.PropertyGetter(typeof(CardAnimationController), nameof(CardAnimationController.PlayableCard));
@@ -535,6 +547,10 @@ static class CardAnimationControllerPatches
 			}
 		}
 	}
+
+	[HarmonyTranspiler]
+	[HarmonyPatch(typeof(GravestoneCardAnimationController), "<PlayDeathAnimation>b__10_0")]
+	static IEnumerable<CodeInstruction> GravestonePlayDeathAnimationLambda(IEnumerable<CodeInstruction> instructions) => GravestonePlayDeathAnimation(instructions);
 
 	internal static bool IsNotCanvasLayer(PaperRenderStatsLayer layer) => layer is not CanvasRenderStatsLayer;
 

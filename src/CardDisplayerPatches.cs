@@ -12,8 +12,6 @@ internal static class CardDisplayerPatches
     /// </summary>
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardDisplayer3D.DisplayInfo))]
-    [HarmonyPatch(typeof(DiskScreenCardDisplayer), nameof(DiskScreenCardDisplayer.DisplayInfo))]
-    [HarmonyPatch(typeof(GravestoneCardDisplayer), nameof(GravestoneCardDisplayer.DisplayInfo))]
     private static bool DisplayInfo(CardDisplayer3D __instance, CardRenderInfo renderInfo, PlayableCard playableCard)
     {
         // Restores the renderer visibility forced by the previous display of this component.
@@ -95,6 +93,17 @@ internal static class CardDisplayerPatches
 
         return false;
     }
+
+    // Harmony patches one target per patch method, so each override gets its own prefix.
+    [HarmonyPrefix]
+    [HarmonyPatch(typeof(DiskScreenCardDisplayer), nameof(DiskScreenCardDisplayer.DisplayInfo))]
+    private static bool DiskScreenDisplayInfo(CardDisplayer3D __instance, CardRenderInfo renderInfo, PlayableCard playableCard) =>
+        DisplayInfo(__instance, renderInfo, playableCard);
+
+    [HarmonyPrefix]
+    [HarmonyPatch(typeof(GravestoneCardDisplayer), nameof(GravestoneCardDisplayer.DisplayInfo))]
+    private static bool GravestoneDisplayInfo(CardDisplayer3D __instance, CardRenderInfo renderInfo, PlayableCard playableCard) =>
+        DisplayInfo(__instance, renderInfo, playableCard);
 
     /// <summary>
     /// Returning false skips the original, so the result stays at its default.

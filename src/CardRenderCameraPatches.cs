@@ -26,7 +26,6 @@ public static class CardRenderCameraPatches
 
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardRenderCamera.QueueStatsLayerForRender))]
-    [HarmonyPatch(nameof(CardRenderCamera.LiveRenderCard))]
     private static void MarkRenderRequest(
         ref CardRenderInfo info, RenderStatsLayer layer, MethodBase __originalMethod)
     {
@@ -61,6 +60,12 @@ public static class CardRenderCameraPatches
             });
         }
     }
+
+    // Harmony patches one target per patch method, so the live render gets its own prefix.
+    [HarmonyPrefix]
+    [HarmonyPatch(nameof(CardRenderCamera.LiveRenderCard))]
+    private static void MarkLiveRenderRequest(ref CardRenderInfo info, RenderStatsLayer layer, MethodBase __originalMethod) =>
+        MarkRenderRequest(ref info, layer, __originalMethod);
 
     internal static RenderStatsLayer GetAuxiliaryRenderLayer(CardRenderInfo info)
     {
@@ -167,9 +172,6 @@ public static class CardRenderCameraPatches
     [HarmonyBefore("community.inscryption.patch")]
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardRenderCamera.LiveRenderCard))]
-    [HarmonyPatch(nameof(CardRenderCamera.GetLiveRenderCamera))]
-    [HarmonyPatch(nameof(CardRenderCamera.StopLiveRenderCard))]
-    [HarmonyPatch(nameof(CardRenderCamera.QueueStatsLayerForRender))]
     private static void GetLiveRenderCamera(ref CardRenderCamera __instance, RenderStatsLayer layer)
     {
         if (Plugin.CardRenderCameras == null)
@@ -185,6 +187,22 @@ public static class CardRenderCameraPatches
         else if (layer is DiskRenderStatsLayer)
             __instance = Plugin.CardRenderCameras[2];
     }
+
+    // Harmony patches one target per patch method, so each call gets its own routing prefix.
+    [HarmonyBefore("community.inscryption.patch")]
+    [HarmonyPrefix]
+    [HarmonyPatch(nameof(CardRenderCamera.GetLiveRenderCamera))]
+    private static void RouteGetLiveRenderCamera(ref CardRenderCamera __instance, RenderStatsLayer layer) => GetLiveRenderCamera(ref __instance, layer);
+
+    [HarmonyBefore("community.inscryption.patch")]
+    [HarmonyPrefix]
+    [HarmonyPatch(nameof(CardRenderCamera.StopLiveRenderCard))]
+    private static void RouteStopLiveRenderCard(ref CardRenderCamera __instance, RenderStatsLayer layer) => GetLiveRenderCamera(ref __instance, layer);
+
+    [HarmonyBefore("community.inscryption.patch")]
+    [HarmonyPrefix]
+    [HarmonyPatch(nameof(CardRenderCamera.QueueStatsLayerForRender))]
+    private static void RouteQueueStatsLayerForRender(ref CardRenderCamera __instance, RenderStatsLayer layer) => GetLiveRenderCamera(ref __instance, layer);
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(RenderStatsLayer), nameof(RenderStatsLayer.AssignCopiedRenderTexture))]
