@@ -9,18 +9,11 @@ namespace DiskCardGame
 {
     public partial class ManagedBehaviour
     {
-        // Every managed behaviour ever made; the engine's frame events update the live, enabled ones.
-        private static readonly List<ManagedBehaviour> all = new List<ManagedBehaviour>();
-
+        // The engine's frame events update the live, enabled managed behaviours.
         static ManagedBehaviour()
         {
             Frames.Updating += () => ForEachLive(behaviour => behaviour.ManagedUpdate());
             Frames.LateUpdating += () => ForEachLive(behaviour => behaviour.ManagedLateUpdate());
-        }
-
-        protected ManagedBehaviour()
-        {
-            all.Add(this);
         }
 
         public virtual void ManagedUpdate() { }
@@ -29,9 +22,7 @@ namespace DiskCardGame
 
         private static void ForEachLive(Action<ManagedBehaviour> update)
         {
-            // Destroyed behaviours equal null and are dropped; ones made meanwhile wait a frame.
-            all.RemoveAll(behaviour => behaviour == null);
-            foreach (ManagedBehaviour behaviour in all.ToArray())
+            foreach (ManagedBehaviour behaviour in FindObjectsOfType<ManagedBehaviour>())
             {
                 try
                 {

@@ -1,6 +1,5 @@
 // Stand-in for the game (Assembly-CSharp): the card prefabs of each temple (paper, giant,
 // gravestone, disk, wizard; playable and selectable), built in code and registered in Resources.
-using System;
 using UnityEngine;
 
 namespace DiskCardGame

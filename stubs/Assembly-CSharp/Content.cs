@@ -1,7 +1,6 @@
 // Stand-in for the game (Assembly-CSharp): the game's content built in code (board scenes, prefabs,
 // art placeholders and a few cards), registered in the engine stand-in's Resources and SceneManager.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -34,6 +33,8 @@ namespace DiskCardGame
         // unknown name.
         public static CardInfo CardInfo(string name)
         {
+            if (Array.IndexOf(CardNames, name) < 0)
+                return null;
             CardInfo info = ScriptableObject.CreateInstance<CardInfo>();
             info.name = name;
             switch (name)
@@ -45,7 +46,6 @@ namespace DiskCardGame
                 case GreenMage: Stats(info, CardTemple.Wizard, 1, 2); info.gemsCost.Add(GemType.Green); break;
                 case OrangeMage: Stats(info, CardTemple.Wizard, 2, 1); info.gemsCost.Add(GemType.Orange); info.abilities.Add(Ability.Flying); break;
                 case BlueMage: Stats(info, CardTemple.Wizard, 0, 3); info.gemsCost.Add(GemType.Blue); break;
-                default: return null;
             }
             return info;
         }

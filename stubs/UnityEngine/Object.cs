@@ -186,11 +186,9 @@ public partial class Object
         if (v is IList list && (t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)))
         {
             var et = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
-            if (et.IsPrimitive || et.IsEnum || et == typeof(string) || (et.IsValueType && !IsUserSerializable(et))) return v;
+            // Lists and arrays are serialized by value, so a clone always gets its own copy.
             var vals = new object[list.Count];
-            bool changed = false;
-            for (int i = 0; i < vals.Length; i++) { var e = list[i]; vals[i] = Remap(e, map, depth + 1); changed |= !ReferenceEquals(e, vals[i]); }
-            if (!changed) return v;
+            for (int i = 0; i < vals.Length; i++) vals[i] = Remap(list[i], map, depth + 1);
             if (t.IsArray) { var a = Array.CreateInstance(et, vals.Length); for (int i = 0; i < vals.Length; i++) a.SetValue(vals[i], i); return a; }
             var nl = (IList)Activator.CreateInstance(t);
             foreach (var x in vals) nl.Add(x);
