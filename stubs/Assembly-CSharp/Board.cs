@@ -28,6 +28,8 @@ namespace DiskCardGame
 
         // One `slot.Card = card; card.Slot = slot;` pair, then one read of resolveTriggers, and
         // the slot's rotation read once for the card's tween: the plug-in's transpilers find them.
+        // The assignment and the resolveTriggers read come in the same step (no yield between):
+        // the plug-in moves a wizard's portrait with its card there.
         public IEnumerator AssignCardToSlot(PlayableCard card, CardSlot slot, float transitionDuration = 0.1f,
             Action tweenCompleteCallback = null, bool resolveTriggers = true)
         {
@@ -36,12 +38,11 @@ namespace DiskCardGame
             slot.Card = card;
             card.Slot = slot;
             card.transform.SetParent(slot.transform, true);
-            Tween.LocalPosition(card.transform, Vector3.zero, transitionDuration, 0f, Tween.EaseOut);
+            Tween.LocalPosition(card.transform, Vector3.zero, transitionDuration, 0f, Tween.EaseOut, Tween.LoopType.None, null, tweenCompleteCallback);
             Tween.Rotation(card.transform, slot.transform.rotation, transitionDuration, 0f, Tween.EaseOut);
-            yield return new WaitForSeconds(transitionDuration);
-            tweenCompleteCallback?.Invoke();
             if (resolveTriggers)
                 yield return ResolveOnBoard(card);
+            yield return new WaitForSeconds(transitionDuration);
         }
 
         // The board's other trigger receivers (portrait slots among them) answer the card resolving.
@@ -52,6 +53,18 @@ namespace DiskCardGame
                 if (receiver != null && receiver.RespondsToOtherCardResolve(card))
                     yield return receiver.OnOtherCardResolve(card);
             }
+        }
+
+        // The opponent queues a card behind one of its slots, to be played there later; on a
+        // portrait board the slot's portrait slot shows the queued card's frame.
+        public void QueueCardForSlot(PlayableCard card, CardSlot slot)
+        {
+            card.OpponentCard = true;
+            card.OriginatedFromQueue = true;
+            WizardPortraitSlotManager portraits = WizardPortraitSlotManager.Instance;
+            WizardBattlePortraitSlot portraitSlot = portraits != null ? portraits.GetPortraitSlotForCardSlot(slot) : null;
+            if (portraitSlot != null)
+                portraitSlot.ShowQueuedCard(card);
         }
 
         // Seen from above with the player's row at the bottom: the player's row moves left, the

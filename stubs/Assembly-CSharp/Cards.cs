@@ -1,5 +1,6 @@
 // Stand-in for the game (Assembly-CSharp): cards, card data, abilities and appearances, with the
 // plain behaviour the plug-in's patches act on.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -11,7 +12,7 @@ namespace DiskCardGame
         None, Flying, Reach, Sharp, Deathtouch, Evolve, Submerge, Brittle, DeathShield, ExplodeOnDeath,
         BuffNeighbours, DrawCopy, LatchBrittle, LatchDeathShield, LatchExplodeOnDeath, CellBuffSelf,
         CellDrawRandomCardOnDeath, ConduitNull, ConduitBuffAttack, ConduitFactory, ConduitHeal,
-        ConduitEnergy, ConduitSpawnGems, Sniper
+        ConduitEnergy, ConduitSpawnGems, Sniper, GainGemOrange, GainGemGreen, GainGemBlue, GainGemTriple
     }
 
     public enum AbilityMetaCategory { Part1Modular, Part3Modular }
@@ -203,6 +204,23 @@ namespace DiskCardGame
         public int GetPassiveAttackBuffs()
         {
             return 0;
+        }
+
+        // The card dies: its model plays its death and the board's other trigger receivers answer
+        // while it still holds its slot; then it leaves the slot and is destroyed.
+        public IEnumerator Die(bool wasSacrifice, PlayableCard killer = null, bool playSound = true)
+        {
+            CardSlot deathSlot = Slot;
+            Dead = true;
+            Anim.PlayDeathAnimation(playSound);
+            bool fromCombat = !wasSacrifice && killer != null;
+            foreach (NonCardTriggerReceiver receiver in FindObjectsOfType<NonCardTriggerReceiver>())
+            {
+                if (receiver != null && receiver.RespondsToOtherCardDie(this, deathSlot, fromCombat, killer))
+                    yield return receiver.OnOtherCardDie(this, deathSlot, fromCombat, killer);
+            }
+            UnassignFromSlot();
+            Destroy(gameObject);
         }
 
         public void UnassignFromSlot()

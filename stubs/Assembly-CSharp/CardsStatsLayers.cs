@@ -115,9 +115,27 @@ namespace DiskCardGame
         public List<Renderer> gemRenderers = new List<Renderer>();
         public MaterialPropertyBlock gemsPropertyBlock = new MaterialPropertyBlock();
 
-        // The disk's own 3D parts follow the info: the conduit shows for a conduit card.
+        // During a card battle the stat screen's gem squares glow white for the gems the player
+        // owns, black otherwise (one renderer per GemType, in its order).
+        public override void ManagedUpdate()
+        {
+            if (gemSquares.Count == 0 || !gemSquares[0].activeInHierarchy || !GameFlowManager.IsCardBattle)
+            {
+                return;
+            }
+            for (int i = 0; i < gemRenderers.Count; i++)
+            {
+                gemRenderers[i].GetPropertyBlock(gemsPropertyBlock);
+                gemsPropertyBlock.SetColor("_EmissionColor", ResourcesManager.Instance.HasGem((GemType)i) ? Color.white : Color.black);
+                gemRenderers[i].SetPropertyBlock(gemsPropertyBlock);
+            }
+        }
+
+        // The disk's own 3D parts follow the info: the conduit shows for a conduit card. Its energy
+        // lights show the cost, so the screen's info hides it.
         public override void RenderCard(CardRenderInfo info)
         {
+            info.hiddenCost = true;
             base.RenderCard(info);
             if (conduitParent != null && info.baseInfo != null)
             {

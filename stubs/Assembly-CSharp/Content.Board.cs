@@ -119,8 +119,11 @@ namespace DiskCardGame
                 {
                     CardSlot slot = Obj<CardSlot>((player ? "PlayerSlot_" : "OpponentSlot_") + i, row, new Vector3((i - 2) * 1.6f, 0f, player ? -1.6f : 1.6f));
                     slot.isPlayerSlot = player;
+                    // A slot lies flat on the table (cards lie in its XY plane and take its
+                    // rotation); its up points away from its own side, so the opponent's rows face
+                    // the player's. The Quad lies in the slot's plane.
+                    slot.transform.localRotation = Quaternion.Euler(90f, player ? 0f : 180f, 0f);
                     MeshRenderer quad = Part("Quad", slot.transform);
-                    quad.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
                     quad.transform.localScale = new Vector3(1.4f, 2.1f, 1f);
                     (player ? board.playerSlots : board.opponentSlots).Add(slot);
                 }

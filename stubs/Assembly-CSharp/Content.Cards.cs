@@ -171,14 +171,13 @@ namespace DiskCardGame
             return part;
         }
 
-        // A wizard card: a paper body whose enabled layer is the canvas one, beside a disabled
-        // plain paper layer on the same renderer.
+        // A wizard card: a paper body whose one layer is the canvas one (a plain paper layer is
+        // added beside it only when the card turns to paper).
         private static GameObject CanvasCard(string name)
         {
             WizardCardAnimationController anim = CardRoot<WizardCardAnimationController>(name, true, CardAnimator);
             MeshRenderer renderer = CardRenderer(anim, "CardBase", Vector3.zero, 2);
             anim.cardRenderer = renderer;
-            PaperLayer<PaperRenderStatsLayer>(renderer, false);
             PaperLayer<CanvasRenderStatsLayer>(renderer, true);
             AbilityIcons(renderer.transform, "canvas", false, false);
             StatIcons(renderer.transform);

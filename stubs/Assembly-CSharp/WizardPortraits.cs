@@ -114,6 +114,14 @@ namespace DiskCardGame
             ViewManager.Instance.Controller.LockState = ViewLockState.Unlocked;
         }
 
+        // Opens the queued-card frame on the card the opponent queued for this slot.
+        public void ShowQueuedCard(PlayableCard card)
+        {
+            queueCardParent.gameObject.SetActive(true);
+            queueCard.SetInfo(card.Info);
+            queueCardAnim.Play("shown", 0, 0f);
+        }
+
         public IEnumerator SummonAnimation(PlayableCard card)
         {
             GameObject prefab = ResourceBank.Get<GameObject>(PortraitPath + (glitched ? "Glitched" : card.Info.name));

@@ -117,11 +117,11 @@ namespace InscryptionCommunityPatch.Card
                     pixels[(bottom + y) * stride + left + x] = source[y * icon.height / height * icon.width + x * icon.width / width];
         }
 
-        /// <summary>Postfix on CardDisplayer.DisplayInfo: a card drawn on a canvas gets the full cost sprite.</summary>
+        /// <summary>Postfix on CardDisplayer.DisplayInfo: a card drawn on a canvas (the card shown, else the displayer's own card) gets the full cost sprite.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreateFullCostSprite(CardDisplayer __instance, CardRenderInfo renderInfo, PlayableCard playableCard)
         {
-            Card card = __instance.GetComponentInParent<Card>();
+            Card card = playableCard != null ? playableCard : __instance.GetComponentInParent<Card>();
             if (__instance.costRenderer == null || card == null || !(card.StatsLayer is CanvasRenderStatsLayer))
                 return;
             __instance.costRenderer.sprite = renderInfo.hiddenCost ? null : FinalCostSprite(renderInfo.baseInfo, playableCard, CostDecal.Default, 28);
