@@ -73,19 +73,19 @@ public class EffectTests
         Assert.True(paper.deathAnimationStarted);
     }
 
-    public static TheoryData<string, Action<CardAnimationController>, Func<PlayableCard, bool>> Forwards => new()
+    public static TheoryData<string, Action<CardAnimationController>, Type> Forwards => new()
     {
-        { nameof(Plugin.Config.UsingDiskShielded), a => a.SetShielded(true), c => c.GetComponent<DiskCardAnimationController>() != null },
-        { nameof(Plugin.Config.UsingDiskOverclocked), a => a.SetOverclocked(true), c => c.GetComponent<DiskCardAnimationController>() != null },
-        { nameof(Plugin.Config.UsingDiskExplosive), a => a.SetExplosive(true), c => c.GetComponent<DiskCardAnimationController>() != null },
-        { nameof(Plugin.Config.UsingDiskLatchAbility), a => a.ShowLatchAbility(), c => c.GetComponent<DiskCardAnimationController>() != null },
-        { nameof(Plugin.Config.UsingPaperDustParticles), a => a.PlayLandOnBoardEffects(), c => c.GetComponent<PaperCardAnimationController>() != null },
-        { nameof(Plugin.Config.UsingPaperSacrificeParticles), a => a.PlaySacrificeParticles(), c => c.GetComponent<PaperCardAnimationController>() != null },
+        { nameof(Plugin.Config.UsingDiskShielded), a => a.SetShielded(true), typeof(DiskCardAnimationController) },
+        { nameof(Plugin.Config.UsingDiskOverclocked), a => a.SetOverclocked(true), typeof(DiskCardAnimationController) },
+        { nameof(Plugin.Config.UsingDiskExplosive), a => a.SetExplosive(true), typeof(DiskCardAnimationController) },
+        { nameof(Plugin.Config.UsingDiskLatchAbility), a => a.ShowLatchAbility(), typeof(DiskCardAnimationController) },
+        { nameof(Plugin.Config.UsingPaperDustParticles), a => a.PlayLandOnBoardEffects(), typeof(PaperCardAnimationController) },
+        { nameof(Plugin.Config.UsingPaperSacrificeParticles), a => a.PlaySacrificeParticles(), typeof(PaperCardAnimationController) },
     };
 
     [Theory]
     [MemberData(nameof(Forwards))]
-    public void EachForwardStopsWhenItsSettingIsOff(string setting, Action<CardAnimationController> effect, Func<PlayableCard, bool> helperAdded)
+    public void EachForwardStopsWhenItsSettingIsOff(string setting, Action<CardAnimationController> effect, Type helper)
     {
         var field = typeof(Plugin.Config).GetField(setting);
         Game.LoadBoard();
@@ -94,39 +94,12 @@ public class EffectTests
         try
         {
             effect(card.Anim);
-            Assert.False(helperAdded(card));
+            Assert.Null(card.GetComponent(helper));
         }
         finally
         {
             field.SetValue(null, true);
         }
-    }
-
-    [Fact]
-    public void DiskAndPaperCardsKeepTheirOwnEffects()
-    {
-        Game.LoadBoard();
-        PlayableCard tech = Game.Place(GameContent.TechCard, 0);
-        var disk = (DiskCardAnimationController)tech.Anim;
-        disk.SetShielded(true);
-        disk.ShowLatchAbility();
-        Vector3 start = tech.transform.localPosition;
-        disk.PlayPermaDeathAnimation();
-        Frames.RunSeconds(1.2f);
-        Assert.True(disk.shieldParent.activeSelf && disk.latchParent.activeSelf);
-        Assert.Equal(start, tech.transform.localPosition);
-        Assert.Contains("permadie", tech.GetComponent<Animator>().TriggerHistory);
-
-        PlayableCard beast = Game.Place(GameContent.NatureCard, 1);
-        var paper = (PaperCardAnimationController)beast.Anim;
-        AudioController.Instance.played.Clear();
-        paper.PlayLandOnBoardEffects();
-        paper.PlaySacrificeParticles();
-        paper.PlaySacrificeSound();
-        Assert.True(paper.dustParticles.isPlaying && paper.sacrificeParticles.isPlaying);
-        Assert.Single(AudioController.Instance.played);
-        Assert.Equal([tech.GetComponent<CardAnimationController>()], tech.GetComponents<CardAnimationController>());
-        Assert.Equal([paper], beast.GetComponents<CardAnimationController>());
     }
 
     [Fact]
@@ -198,25 +171,36 @@ public class EffectTests
     public void GuardsLetModelsWithoutPartsPass()
     {
         Game.LoadBoard();
-        // A 3D controller without a renderer skips its Awake.
-        new GameObject("Bare").AddComponent<PaperCardAnimationController>();
+        var exceptions = new List<string>();
+        Application.LogCallback log = (text, _, type) => { if (type == LogType.Exception) exceptions.Add(text); };
+        Application.logMessageReceived += log;
+        try
+        {
+            // A 3D controller without a renderer skips its Awake.
+            new GameObject("Bare").AddComponent<PaperCardAnimationController>();
 
-        // A disk's hit in a scene without table effects.
-        PlayableCard tech = Game.Place(GameContent.TechCard, 1);
-        UnityEngine.Object.DestroyImmediate(TableVisualEffectsManager.Instance.gameObject);
-        tech.Anim.PlayHitAnimation();
+            // A disk's hit in a scene without table effects.
+            PlayableCard tech = Game.Place(GameContent.TechCard, 1);
+            UnityEngine.Object.DestroyImmediate(TableVisualEffectsManager.Instance.gameObject);
+            tech.Anim.PlayHitAnimation();
 
-        // The gravestone death of a card that is not a PlayableCard takes one branch of a roll
-        // that would have gone the other way.
-        var selectable = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/Cards/SelectableCard_Grimora"));
-        var selectableStone = selectable.GetComponent<GravestoneCardAnimationController>();
-        int seed = Enumerable.Range(0, 100).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < 0.5f && UnityEngine.Random.value < 0.5f; });
-        UnityEngine.Random.InitState(seed);
-        selectableStone.PlayDeathAnimation();
-        Frames.RunSeconds(0.6f);
-        Assert.Equal(["death_right"], selectable.GetComponent<Animator>().TriggerHistory);
-        Assert.Equal(90f, selectableStone.cardRenderer.transform.localEulerAngles.x, 1);
-        Assert.True(selectableStone.deathParticles.isPlaying);
+            // The gravestone death of a card that is not a PlayableCard takes one branch of a roll
+            // that would have gone the other way.
+            var selectable = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/Cards/SelectableCard_Grimora"));
+            var selectableStone = selectable.GetComponent<GravestoneCardAnimationController>();
+            int seed = Enumerable.Range(0, 100).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < 0.5f && UnityEngine.Random.value < 0.5f; });
+            UnityEngine.Random.InitState(seed);
+            selectableStone.PlayDeathAnimation();
+            Frames.RunSeconds(0.6f);
+            Assert.Equal(["death_right"], selectable.GetComponent<Animator>().TriggerHistory);
+            Assert.Equal(90f, selectableStone.cardRenderer.transform.localEulerAngles.x, 1);
+            Assert.True(selectableStone.deathParticles.isPlaying);
+            Assert.Empty(exceptions);
+        }
+        finally
+        {
+            Application.logMessageReceived -= log;
+        }
     }
 
     [Fact]

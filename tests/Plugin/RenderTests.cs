@@ -31,8 +31,8 @@ public class RenderTests
     static CardModificationInfo Totem => new(Ability.Flying) { fromTotem = true };
     static CardModificationInfo Latch => new(Ability.Sharp) { fromLatch = true };
 
-    static bool Hidden(CardRenderCamera camera, string part) =>
-        camera.cardDisplayer.GetComponentsInChildren<Renderer>(true).First(r => r.name == part).forceRenderingOff;
+    static bool Hidden(int camera, string part) =>
+        Cameras[camera].cardDisplayer.GetComponentsInChildren<Renderer>(true).First(r => r.name == part).forceRenderingOff;
 
     [Fact]
     public void RenderCardRoutesEachLayerThroughItsStylesCamera()
@@ -47,8 +47,7 @@ public class RenderTests
         }
 
         // The disk layer hides the cost on its own copy of the info.
-        PlayableCard tech = Spawn(GameContent.TechCard);
-        Assert.False(tech.RenderInfo.hiddenCost);
+        Assert.False(Spawn(GameContent.TechCard).RenderInfo.hiddenCost);
 
         // A paper card turned gravestone keeps its paper layer enabled: it renders as auxiliary
         // after the main one, on a display with every renderer forced off.
@@ -80,8 +79,7 @@ public class RenderTests
         int live = LiveSnapshots(0);
         card.SetInfo(GameContent.CardInfo(GameContent.UndeadCard));
         Frames.Run();
-        Assert.Same(shown, MainTex(paper));
-        Assert.Equal(live, LiveSnapshots(0));
+        Assert.Equal((shown, live), (MainTex(paper), LiveSnapshots(0)));
 
         // Surface revision: the borrow of the paper layer ends while its snapshot is under way.
         card = Spawn(GameContent.UndeadCard, Merge);
@@ -96,9 +94,7 @@ public class RenderTests
         card.Info.Mods.Clear();
         UpdateIcons(card);
         Frames.Run();
-        Assert.True(paper.enabled);
-        Assert.Same(shown, MainTex(paper));
-        Assert.Equal(live, LiveSnapshots(0));
+        Assert.Equal((true, shown, live), (paper.enabled, MainTex(paper), LiveSnapshots(0)));
 
         // A disabled canvas layer beside the enabled paper layer refuses a texture.
         card = Spawn(GameContent.WizardCard);
@@ -120,20 +116,15 @@ public class RenderTests
         UpdateIcons(nature);
         gravestone.RenderCard();
         Frames.Run();
-        Assert.False(Hidden(Cameras[0], "MergeIcons_0"));
-        Assert.True(Hidden(Cameras[0], "Base"));
-        Assert.Equal(string.Empty, Cameras[0].cardDisplayer.nameText.text);
+        Assert.Equal((false, true, ""), (Hidden(0, "MergeIcons_0"), Hidden(0, "Base"), Cameras[0].cardDisplayer.nameText.text));
 
         // The Nature card's main display restores the paper camera's display; its disk layer's
         // auxiliary display keeps only the latch icon.
         nature.RenderCard();
         Frames.Run();
-        Assert.False(Hidden(Cameras[0], "Base"));
-        Assert.False(Hidden(Cameras[2], "LatchIcon"));
-        Assert.True(Hidden(Cameras[2], "Base"));
-        Assert.True(Hidden(Cameras[2], "MergeIcons_0"));
+        Assert.Equal((false, false, true, true), (Hidden(0, "Base"), Hidden(2, "LatchIcon"), Hidden(2, "Base"), Hidden(2, "MergeIcons_0")));
         Spawn(GameContent.TechCard);
-        Assert.False(Hidden(Cameras[2], "Base"));
+        Assert.False(Hidden(2, "Base"));
     }
 
     [Fact]
@@ -178,10 +169,9 @@ public class RenderTests
         // A Nature card with a latch mod gets a disk helper that lends its latch icon.
         PlayableCard nature = Spawn(GameContent.NatureCard, Latch);
         UpdateIcons(nature);
-        Assert.True(Layer<DiskRenderStatsLayer>(nature).enabled);
-        Assert.Same(nature.GetComponent<DiskCardAnimationController>().cardRenderer.GetComponentInChildren<CardAbilityIcons>(true).latchIcon,
-            nature.AbilityIcons.latchIcon);
-        Assert.Equal(Ability.Sharp, nature.AbilityIcons.latchIcon.ability);
+        DiskRenderStatsLayer disk = Layer<DiskRenderStatsLayer>(nature);
+        AbilityIconInteractable latch = nature.AbilityIcons.latchIcon;
+        Assert.Equal((true, true, Ability.Sharp), (disk.enabled, latch.transform.IsChildOf(disk.transform), latch.ability));
     }
 
     [Fact]
@@ -202,8 +192,8 @@ public class RenderTests
             UpdateIcons(card);
             var manager = card.GetComponent<CardAnimationControllerManager>();
             Assert.True(manager.TryGetBorrowedAbilityIcons(out PaperRenderStatsLayer layer, out _));
-            Assert.IsType(source, layer);
-            Assert.Equal(models.Length, manager.anims.Count);
+            // The layer is an existing one: no controller was added.
+            Assert.Equal((source, models.Length), (layer.GetType(), manager.anims.Count));
         }
     }
 
