@@ -281,8 +281,6 @@ namespace DiskCardGame
         public DiskCardWeapon weapon;
         public GameObject holoPortrait;
         public Material hologramMaterial;
-        public bool hologramShown;
-        public bool expanded;
         public Vector3 weaponAimTarget;
 
         public Transform WeaponParent => weaponParent;
@@ -339,7 +337,6 @@ namespace DiskCardGame
 
         public void SetHologramShown(bool shown, Material hologramMaterial = null)
         {
-            hologramShown = shown;
             if (hologramMaterial != null)
             {
                 this.hologramMaterial = hologramMaterial;
@@ -347,15 +344,9 @@ namespace DiskCardGame
             holoPortraitParent.gameObject.SetActive(shown);
         }
 
-        public void Expand(bool immediate = false)
-        {
-            expanded = true;
-        }
+        public void Expand(bool immediate = false) { }
 
-        public void Contract()
-        {
-            expanded = false;
-        }
+        public void Contract() { }
 
         // The table shakes under the hit; a scene without table effects has no manager.
         public override void PlayHitAnimation()

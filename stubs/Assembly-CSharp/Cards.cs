@@ -9,15 +9,13 @@ namespace DiskCardGame
 {
     public enum Ability
     {
-        None, Flying, Reach, Sharp, Deathtouch, Evolve, Submerge, Brittle, DeathShield, ExplodeOnDeath,
-        BuffNeighbours, DrawCopy, LatchBrittle, LatchDeathShield, LatchExplodeOnDeath, CellBuffSelf,
-        CellDrawRandomCardOnDeath, ConduitNull, ConduitBuffAttack, ConduitFactory, ConduitHeal,
-        ConduitEnergy, ConduitSpawnGems, Sniper, GainGemOrange, GainGemGreen, GainGemBlue, GainGemTriple
+        None, Flying, Reach, Sharp, Brittle, CellBuffSelf, ConduitNull, ConduitBuffAttack,
+        GainGemOrange, GainGemGreen, GainGemBlue, GainGemTriple
     }
 
     public enum AbilityMetaCategory { Part1Modular, Part3Modular }
 
-    public enum Trait { None, Giant, Uncuttable, Terrain, Pelt, Gem }
+    public enum Trait { None, Giant }
 
     public class AbilityInfo : ScriptableObject
     {
@@ -41,8 +39,8 @@ namespace DiskCardGame
             AbilityInfo info = ScriptableObject.CreateInstance<AbilityInfo>();
             info.name = ability.ToString();
             info.ability = ability;
-            info.conduit = ability.ToString().StartsWith("Conduit");
-            info.metaCategories.Add(ability.ToString().StartsWith("Conduit") || ability.ToString().StartsWith("Cell")
+            info.conduit = info.name.StartsWith("Conduit");
+            info.metaCategories.Add(info.conduit || info.name.StartsWith("Cell")
                 ? AbilityMetaCategory.Part3Modular : AbilityMetaCategory.Part1Modular);
             return info;
         }
@@ -51,8 +49,6 @@ namespace DiskCardGame
     public class CardModificationInfo
     {
         public List<Ability> abilities = new List<Ability>();
-        public int attackAdjustment;
-        public int healthAdjustment;
         public bool fromCardMerge;
         public bool fromTotem;
         public bool fromLatch;
@@ -86,8 +82,8 @@ namespace DiskCardGame
         public int BonesCost => bonesCost;
         public int EnergyCost => energyCost;
         public List<GemType> GemsCost => gemsCost;
-        public int Attack => baseAttack + mods.Sum(mod => mod.attackAdjustment);
-        public int Health => baseHealth + mods.Sum(mod => mod.healthAdjustment);
+        public int Attack => baseAttack;
+        public int Health => baseHealth;
         public GameObject AnimatedPortrait => animatedPortrait;
         public List<CardModificationInfo> Mods => mods;
 
@@ -185,8 +181,8 @@ namespace DiskCardGame
         public bool OriginatedFromQueue { get; set; }
         public bool OnBoard => Slot != null;
         public int EnergyCost => Info.EnergyCost;
-        public int Attack => Info.Attack + temporaryMods.Sum(mod => mod.attackAdjustment) + GetPassiveAttackBuffs();
-        public int Health => Info.Health + temporaryMods.Sum(mod => mod.healthAdjustment);
+        public int Attack => Info.Attack + GetPassiveAttackBuffs();
+        public int Health => Info.Health;
 
         public override void SetInfo(CardInfo info)
         {
@@ -248,7 +244,7 @@ namespace DiskCardGame
 
     public abstract class CardAppearanceBehaviour : MonoBehaviour
     {
-        public enum Appearance { None, AnimatedPortrait, GiantAnimatedPortrait, RareCardBackground, TerrainBackground }
+        public enum Appearance { None, AnimatedPortrait, GiantAnimatedPortrait }
 
         protected Card Card => GetComponent<Card>();
 
@@ -320,8 +316,5 @@ namespace DiskCardGame
         public List<string> sounds = new List<string>();
     }
 
-    public class TableAnimationKeyframeEvents : MonoBehaviour
-    {
-        public float thumpIntensity = 0.5f;
-    }
+    public class TableAnimationKeyframeEvents : MonoBehaviour { }
 }

@@ -83,7 +83,7 @@ namespace DiskCardGame
     {
         public class Pitch
         {
-            public enum Variation { None, VerySmall, Small, Medium, Large }
+            public enum Variation { None, VerySmall, Small }
 
             public Variation variation;
 
@@ -152,7 +152,7 @@ namespace DiskCardGame
         public bool HasGem(GemType gem) => gems.Contains(gem);
     }
 
-    public enum GameState { Map, CardBattle, SpecialCardSequence, FirstPerson3D }
+    public enum GameState { Map, CardBattle }
 
     public class GameFlowManager : Singleton<GameFlowManager>
     {
@@ -164,12 +164,7 @@ namespace DiskCardGame
     // The table's shakes and flashes; scenes without a table have none.
     public class TableVisualEffectsManager : Singleton<TableVisualEffectsManager>
     {
-        public readonly List<float> thumps = new List<float>();
-
-        public void ThumpTable(float intensity)
-        {
-            thumps.Add(intensity);
-        }
+        public void ThumpTable(float intensity) { }
     }
 
     // Glitches a model out of existence: the model is hidden and remembered.
@@ -177,17 +172,13 @@ namespace DiskCardGame
     {
         public static readonly List<Transform> glitchedModels = new List<Transform>();
 
-        public static void GlitchModel(Transform model, bool destroyAfter = false)
+        public static void GlitchModel(Transform model)
         {
             glitchedModels.Add(model);
             model.gameObject.AddComponent<GlitchOutAssetEffect>();
             foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
             {
                 renderer.enabled = false;
-            }
-            if (destroyAfter)
-            {
-                Destroy(model.gameObject, 0.2f);
             }
         }
     }
@@ -217,7 +208,7 @@ namespace Pixelplacement
 
     public static class Tween
     {
-        public enum LoopType { None, Loop, PingPong }
+        public enum LoopType { None }
 
         public static AnimationCurve EaseLinear { get; } = new AnimationCurve();
         public static AnimationCurve EaseIn { get; } = new AnimationCurve();

@@ -51,8 +51,7 @@ namespace DiskCardGame
 
         private static TextMeshPro Text(string name, Transform parent, Vector3 position)
         {
-            TextMeshPro text = Part(name, parent, position).gameObject.AddComponent<TextMeshPro>();
-            return text;
+            return Part(name, parent, position).gameObject.AddComponent<TextMeshPro>();
         }
 
         // A card's ability icons: default groups of one, two and three icons, and (where the style

@@ -37,10 +37,10 @@ namespace DiskCardGame
         }
 
         // The card renderer under an animated "Anim" parent.
-        private static MeshRenderer CardRenderer(Component root, string name, Vector3 position, int materials = 1)
+        private static MeshRenderer CardRenderer(Component root, string name, int materials = 1)
         {
             Transform animParent = Obj("Anim", root.transform).transform;
-            return Part(name, animParent, position, materials);
+            return Part(name, animParent, default, materials);
         }
 
         private static PaperRenderStatsLayer PaperLayer<T>(MeshRenderer renderer, bool enabled) where T : PaperRenderStatsLayer
@@ -57,7 +57,7 @@ namespace DiskCardGame
             PaperCardAnimationController anim = giant
                 ? CardRoot<GiantCardAnimationController>(name, playable, CardAnimator + "_Giant")
                 : CardRoot<PaperCardAnimationController>(name, playable, CardAnimator);
-            MeshRenderer renderer = CardRenderer(anim, "CardBase", Vector3.zero, 2);
+            MeshRenderer renderer = CardRenderer(anim, "CardBase", 2);
             if (giant)
             {
                 // A giant's renderer sits at the giant offset and scale.
@@ -102,7 +102,7 @@ namespace DiskCardGame
         private static GameObject GravestoneCard(string name, bool playable)
         {
             GravestoneCardAnimationController anim = CardRoot<GravestoneCardAnimationController>(name, playable, "Animation/Cards/GravestoneCard/GravestoneCardAnim");
-            MeshRenderer stone = CardRenderer(anim, "Gravestone", Vector3.zero);
+            MeshRenderer stone = CardRenderer(anim, "Gravestone");
             Transform pivot = Obj("GravestonePivot", stone.transform.parent, new Vector3(0f, 0.36f, 0f)).transform;
             stone.transform.SetParent(pivot, false);
             stone.transform.localScale = new Vector3(0.635f, 0.635f, 0.2f);
@@ -126,7 +126,7 @@ namespace DiskCardGame
         {
             DiskCardAnimationController anim = CardRoot<DiskCardAnimationController>(name, playable, "Animation/Cards/DiskCards/DiskCardAnim");
             anim.GetComponent<Animator>().enabled = false;
-            MeshRenderer disk = CardRenderer(anim, "CardBase", Vector3.zero);
+            MeshRenderer disk = CardRenderer(anim, "CardBase");
             disk.transform.localScale = new Vector3(0.5263159f, 0.8000001f, 1f);
             disk.transform.localRotation = Quaternion.Euler(0f, -180f, 90f);
             anim.cardRenderer = disk;
@@ -176,7 +176,7 @@ namespace DiskCardGame
         private static GameObject CanvasCard(string name)
         {
             WizardCardAnimationController anim = CardRoot<WizardCardAnimationController>(name, true, CardAnimator);
-            MeshRenderer renderer = CardRenderer(anim, "CardBase", Vector3.zero, 2);
+            MeshRenderer renderer = CardRenderer(anim, "CardBase", 2);
             anim.cardRenderer = renderer;
             PaperLayer<CanvasRenderStatsLayer>(renderer, true);
             AbilityIcons(renderer.transform, "canvas", false, false);

@@ -127,8 +127,8 @@ namespace DiskCardGame
             return go;
         }
 
-        internal static T Obj<T>(string name, Transform parent = null, Vector3 position = default, bool active = true) where T : Component =>
-            Obj(name, parent, position, active).AddComponent<T>();
+        internal static T Obj<T>(string name, Transform parent = null, Vector3 position = default) where T : Component =>
+            Obj(name, parent, position).AddComponent<T>();
 
         // A mesh renderer with its own blank material (materials: that many).
         internal static MeshRenderer Part(string name, Transform parent, Vector3 position = default, int materials = 1)
@@ -142,9 +142,9 @@ namespace DiskCardGame
             return renderer;
         }
 
-        internal static ParticleSystem Particles(string name, Transform parent, bool active = true)
+        internal static ParticleSystem Particles(string name, Transform parent)
         {
-            ParticleSystem particles = Obj<ParticleSystem>(name, parent, default, active);
+            ParticleSystem particles = Obj<ParticleSystem>(name, parent);
             particles.gameObject.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles")) { name = name };
             return particles;
         }

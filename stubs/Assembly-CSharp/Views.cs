@@ -1,7 +1,7 @@
 // Stand-in for the game (Assembly-CSharp): the table camera's views and their lock.
 namespace DiskCardGame
 {
-    public enum View { Default, Board, Hand }
+    public enum View { Default, Board }
 
     public enum ViewLockState { Unlocked, Locked }
 

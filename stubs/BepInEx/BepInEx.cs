@@ -48,7 +48,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -57,18 +56,12 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
+            Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", metadata.GUID + ".cfg"));
             Logger = new ManualLogSource(metadata.Name);
         }
 
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
-    }
-
-    public static class Paths
-    {
-        /// <summary>BepInEx/config under the working folder.</summary>
-        public static string ConfigPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
     }
 }
 
@@ -107,9 +100,10 @@ namespace BepInEx.Bootstrap
                         return;
                     }
                 }
-                var info = new PluginInfo { Metadata = type.GetCustomAttribute<BepInPlugin>() };
+                var info = new PluginInfo();
                 PluginInfos[guid] = info;
-                Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");
+                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+                Console.WriteLine($"[Info   :   BepInEx] Loading [{metadata.Name} {metadata.Version}]");
                 info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
             }
             foreach (string guid in byGuid.Keys)
@@ -122,11 +116,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
         Debug = 32,
     }
@@ -139,10 +129,7 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
@@ -150,16 +137,10 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDescription
-    {
-        public ConfigDescription(string description) => Description = description;
-        public string Description { get; }
-    }
-
     public class ConfigEntry<T>
     {
         internal ConfigEntry(T value) => Value = value;
-        public T Value { get; set; }
+        public T Value { get; }
     }
 
     /// <summary>
@@ -191,26 +172,23 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             int index = entries.FindIndex(entry => entry.Section == section && entry.Key == key);
             if (index >= 0)
             {
                 var entry = entries[index];
-                entries[index] = (section, key, entry.Value, configDescription?.Description);
+                entries[index] = (section, key, entry.Value, description);
                 try
                 {
                     return new ConfigEntry<T>((T)Convert.ChangeType(entry.Value, typeof(T), System.Globalization.CultureInfo.InvariantCulture));
                 }
                 catch (FormatException)
                 {
-                    entries[index] = (section, key, Format(defaultValue), configDescription?.Description);
+                    entries[index] = (section, key, Format(defaultValue), description);
                 }
             }
             else
-                entries.Add((section, key, Format(defaultValue), configDescription?.Description));
+                entries.Add((section, key, Format(defaultValue), description));
             Save();
             return new ConfigEntry<T>(defaultValue);
         }

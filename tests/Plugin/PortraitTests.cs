@@ -93,6 +93,24 @@ public class PortraitTests
     }
 
     [Fact]
+    public void WizardWithoutPortraitFiresOneProjectileFromItsRendererOrImpactsAtOnceWithoutTarget()
+    {
+        Game.LoadBoard();
+        PlayableCard target = Game.Place(GameContent.NatureCard, 0, false);
+        var wizard = (WizardCardAnimationController)Game.Spawn(GameContent.OrangeMage).Anim;
+        wizard.transform.position = new Vector3(3f, 1f, 2f);
+        int impacts = 0;
+        wizard.PlayAttackAnimation(false, target.Slot, () => impacts++);
+        Renderer projectile = Resources.FindObjectsOfTypeAll<Renderer>().Single(r => r.name == "Wizard3DProjectile(Clone)");
+        Assert.Equal(wizard.cardRenderer.bounds.center, projectile.transform.position);
+        Assert.Equal(GameColors.Instance.gold, projectile.material.color);
+        Frames.Run(30);
+        Assert.Equal(1, impacts);
+        wizard.PlayAttackAnimation(false, null, () => impacts++);
+        Assert.Equal(2, impacts);
+    }
+
+    [Fact]
     public void TemporaryMoves_RotationAndStrafeCarryEachCardsOwnPortrait()
     {
         Game.LoadBoard();
