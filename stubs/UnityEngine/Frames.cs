@@ -8,12 +8,12 @@ namespace UnityEngine;
 /// <summary>
 /// The frame loop of the stand-in host. Nothing runs on its own: the example and the tests call
 /// Frames.Run(count). Each frame:
-///   1. advances the clock (Time.frameCount + 1, Time.time + Frames.Step; Time.deltaTime = Step);
+///   1. advances the clock (Time.time + Frames.Step; Time.deltaTime = Step);
 ///   2. sends Start to behaviours enabled since the last frame (a Start returning IEnumerator runs as a coroutine);
 ///   3. resumes due coroutines: `yield return null` (and any other value) the next frame,
 ///      WaitForSeconds once the time has passed, a yielded Coroutine when it has finished; a
-///      yielded IEnumerator (CustomYieldInstruction included) runs nested at once and its caller
-///      resumes when it ends; a coroutine whose behaviour is destroyed or inactive stops;
+///      yielded IEnumerator runs nested at once and its caller resumes when it ends; a
+///      coroutine whose behaviour is destroyed or inactive stops;
 ///   4. raises Updating (the game's managed updates), then LateUpdating;
 ///   5. performs the Destroy calls that are due (a plain Destroy: this frame's end, even when
 ///      called between frames; Destroy(obj, t): once t seconds have passed).
@@ -88,7 +88,7 @@ public static partial class Frames
 
     internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
     {
-        var co = new Coroutine { m_owner = owner, m_root = routine };
+        var co = new Coroutine { m_owner = owner };
         co.m_stack.Push(routine);
         s_running.Add(co);
         Advance(co);
@@ -135,11 +135,6 @@ public static partial class Time
 {
     public static float time => (float)Frames.s_time;
     public static float deltaTime => Frames.Step;
-    public static float unscaledTime => time;
-    public static float unscaledDeltaTime => deltaTime;
-    public static float realtimeSinceStartup => time;
-    public static float timeScale { get; set; } = 1f;
-    public static int frameCount => Frames.s_frame;
 }
 
 public partial class YieldInstruction { }
@@ -148,7 +143,6 @@ public partial class YieldInstruction { }
 public sealed partial class Coroutine : YieldInstruction
 {
     internal MonoBehaviour m_owner;
-    internal IEnumerator m_root;
     internal readonly Stack<IEnumerator> m_stack = new();
     internal bool m_done;
     internal int m_frame;
@@ -163,37 +157,11 @@ public sealed partial class WaitForSeconds : YieldInstruction
     public WaitForSeconds(float seconds) { m_seconds = seconds; }
 }
 
-/// <summary>Resumes the next frame in this stand-in.</summary>
-public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-
-/// <summary>Keeps the coroutine waiting, a frame at a time, while keepWaiting is true.</summary>
-public abstract partial class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public virtual void Reset() { }
-}
-
-public sealed partial class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> m_predicate;
-    public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-    public override bool keepWaiting => !m_predicate();
-}
-
-/// <summary>An operation that has already completed (scene loads run at once here).</summary>
-public partial class AsyncOperation : YieldInstruction
-{
-    public bool isDone => true;
-    public float progress => 1f;
-}
-
 public enum LogType { Error, Assert, Warning, Log, Exception }
 
 /// <summary>
-/// Prints to the console: Log the message, LogWarning "[Warning] message", LogError
-/// "[Error] message", LogException "[Exception] type: message". Application.logMessageReceived sees each.
+/// Prints to the console: LogWarning "[Warning] message", LogError "[Error] message",
+/// LogException "[Exception] type: message". Application.logMessageReceived sees each.
 /// </summary>
 public static partial class Debug
 {
@@ -203,13 +171,8 @@ public static partial class Debug
         Console.WriteLine(prefix + text);
         Application.Raise(text, stack, type);
     }
-    public static void Log(object message) => Write(LogType.Log, message, "");
-    public static void Log(object message, Object context) => Log(message);
-    public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     public static void LogWarning(object message) => Write(LogType.Warning, message, "[Warning] ");
-    public static void LogWarning(object message, Object context) => LogWarning(message);
     public static void LogError(object message) => Write(LogType.Error, message, "[Error] ");
-    public static void LogError(object message, Object context) => LogError(message);
     public static void LogException(Exception exception) => Write(LogType.Exception, exception, "[Exception] ", exception?.StackTrace ?? "");
 }
 
@@ -219,6 +182,4 @@ public static partial class Application
     /// <summary>Raised for every Debug message.</summary>
     public static event LogCallback logMessageReceived;
     internal static void Raise(string text, string stack, LogType type) => logMessageReceived?.Invoke(text, stack, type);
-    public static bool isPlaying => true;
-    public static string dataPath => Environment.CurrentDirectory;
 }

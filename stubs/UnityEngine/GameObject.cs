@@ -23,10 +23,8 @@ public sealed partial class GameObject : Object
     internal readonly Transform m_transform;
     internal bool m_active = true, m_assetRoot;
     internal int m_layer;
-    internal string m_tag = "Untagged";
     internal SceneInfo m_scene;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         m_name = name ?? "";
@@ -37,7 +35,6 @@ public sealed partial class GameObject : Object
         if (s_all.Count >= s_pruneAt) { s_all.RemoveAll(g => g.m_destroyed); s_pruneAt = Math.Max(1024, s_all.Count * 2); }
         s_all.Add(this);
     }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
     internal static List<GameObject> Live() { s_all.RemoveAll(g => g.m_destroyed); return new List<GameObject>(s_all); }
 
@@ -46,8 +43,6 @@ public sealed partial class GameObject : Object
     public Transform transform { get { Check(); return m_transform; } }
     public GameObject gameObject => this;
     public int layer { get => m_layer; set => m_layer = value; }
-    public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
-    public bool CompareTag(string tag) => m_tag == tag;
     public bool activeSelf => m_active;
     public bool activeInHierarchy => m_active && (m_transform.m_parent == null || m_transform.m_parent.m_go.activeInHierarchy);
     internal GameObject RootObject { get { var t = m_transform; while (t.m_parent != null) t = t.m_parent; return t.m_go; } }
@@ -127,28 +122,14 @@ public sealed partial class GameObject : Object
     public Component GetComponent(Type type) { Check(); foreach (var c in m_components) if (type.IsInstanceOfType(c)) return c; return null; }
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-    public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
-    public Component[] GetComponents(Type type) => Collect(type, 0, true, false).ToArray();
     public T[] GetComponents<T>() => Cast<T>(Collect(typeof(T), 0, true, false));
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-    public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-    public Component GetComponentInChildren(Type type, bool includeInactive) => First(Collect(type, 1, includeInactive, true));
-    public T GetComponentInChildren<T>() => (T)(object)GetComponentInChildren(typeof(T), false);
-    public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-    public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive) => Collect(type, 1, includeInactive, false).ToArray();
+    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+    public T GetComponentInChildren<T>(bool includeInactive) => First<T>(Collect(typeof(T), 1, includeInactive, true));
     public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => Cast<T>(Collect(typeof(T), 1, includeInactive, false));
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-    public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-    public Component GetComponentInParent(Type type, bool includeInactive) => First(Collect(type, -1, includeInactive, true));
-    public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T), false);
-    public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-    public Component[] GetComponentsInParent(Type type, bool includeInactive) => Collect(type, -1, includeInactive, false).ToArray();
-    public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-    public T[] GetComponentsInParent<T>(bool includeInactive) => Cast<T>(Collect(typeof(T), -1, includeInactive, false));
+    public T GetComponentInParent<T>() => First<T>(Collect(typeof(T), -1, false, true));
 
-    static Component First(List<Component> l) => l.Count > 0 ? l[0] : null;
+    static T First<T>(List<Component> l) => l.Count > 0 ? (T)(object)l[0] : default;
 
     /// <summary>dir 0: this object; 1: this and its children depth first; -1: this and its parents.</summary>
     List<Component> Collect(Type type, int dir, bool includeInactive, bool first)
@@ -174,21 +155,6 @@ public sealed partial class GameObject : Object
                 if (first && found.Count > 0) return;
             }
     }
-
-    // ---- Finding ----
-    public static GameObject Find(string name)
-    {
-        string path = name.TrimStart('/');
-        foreach (var g in Live())
-        {
-            if (!g.IsLive || !g.activeInHierarchy) continue;
-            string own = g.m_name;
-            for (var t = g.m_transform.m_parent; t != null; t = t.m_parent) own = t.m_go.m_name + "/" + own;
-            if (own == path || (!name.StartsWith("/") && own.EndsWith("/" + path))) return g;
-        }
-        return null;
-    }
-    public static GameObject FindWithTag(string tag) => Live().Find(g => g.IsLive && g.activeInHierarchy && g.m_tag == tag);
 }
 
 /// <summary>Base of everything attached to a GameObject.</summary>
@@ -206,8 +172,6 @@ public partial class Component : Object
         }
     }
     public Transform transform => gameObject.m_transform;
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-    public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
     internal void DestroyComponent()
     {
@@ -221,26 +185,12 @@ public partial class Component : Object
     public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-    public bool TryGetComponent(Type type, out Component component) => gameObject.TryGetComponent(type, out component);
-    public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
-    public Component GetComponentInChildren(Type t) => gameObject.GetComponentInChildren(t);
-    public Component GetComponentInChildren(Type t, bool includeInactive) => gameObject.GetComponentInChildren(t, includeInactive);
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-    public Component[] GetComponentsInChildren(Type t) => gameObject.GetComponentsInChildren(t);
-    public Component[] GetComponentsInChildren(Type t, bool includeInactive) => gameObject.GetComponentsInChildren(t, includeInactive);
     public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-    public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
-    public Component GetComponentInParent(Type t) => gameObject.GetComponentInParent(t);
-    public Component GetComponentInParent(Type t, bool includeInactive) => gameObject.GetComponentInParent(t, includeInactive);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-    public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-    public Component[] GetComponentsInParent(Type t, bool includeInactive) => gameObject.GetComponentsInParent(t, includeInactive);
-    public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-    public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
 }
 
 /// <summary>A component that can be enabled; OnEnable/OnDisable follow enabled on an active object.</summary>
@@ -283,10 +233,5 @@ public partial class MonoBehaviour : Behaviour
         }
         return Frames.Start(this, routine);
     }
-    public void StopCoroutine(IEnumerator routine) => Frames.Stop(this, co => co.m_root == routine);
     public void StopCoroutine(Coroutine routine) => Frames.Stop(this, co => co == routine);
-    public void StopAllCoroutines() => Frames.StopAll(this);
-    public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-    IEnumerator InvokeLater(string methodName, float time) { yield return new WaitForSeconds(time); Send(this, methodName); }
-    public static void print(object message) => Debug.Log(message);
 }

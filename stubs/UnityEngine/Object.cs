@@ -11,7 +11,7 @@ namespace UnityEngine;
 /// Base of every engine object. A destroyed object equals null under ==, != and the bool
 /// conversion, as in Unity. Instantiate clones a GameObject with its children and components:
 /// component fields are copied memberwise, then every reference into the source hierarchy
-/// (lists, arrays and [Serializable] values included) is pointed at the clone's counterpart.
+/// (lists and arrays included) is pointed at the clone's counterpart.
 /// Destroy takes effect at the end of the frame (Frames.Run) or after its delay.
 /// </summary>
 public partial class Object
@@ -70,12 +70,6 @@ public partial class Object
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
-    public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null, null);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation);
 
     static Object Clone(Object original, Transform parent, bool world, Vector3? pos, Quaternion? rot)
     {
@@ -113,7 +107,7 @@ public partial class Object
 
     static GameObject CloneTree(GameObject s, Dictionary<object, object> map)
     {
-        var g = new GameObject(s.m_name) { m_active = s.m_active, m_layer = s.m_layer, m_tag = s.m_tag };
+        var g = new GameObject(s.m_name) { m_active = s.m_active, m_layer = s.m_layer };
         map[s] = g;
         map[s.m_transform] = g.m_transform;
         g.m_transform.m_localPosition = s.m_transform.m_localPosition;
@@ -141,70 +135,41 @@ public partial class Object
 
     static readonly Dictionary<Type, FieldInfo[]> s_fields = new();
 
-    /// <summary>Instance fields that may hold references, declared below the engine's bookkeeping base classes.</summary>
-    static FieldInfo[] RefFields(Type type, bool engineBases)
+    /// <summary>Reference-type instance fields declared below the engine's bookkeeping base classes.</summary>
+    static FieldInfo[] RefFields(Type type)
     {
         lock (s_fields)
         {
             if (s_fields.TryGetValue(type, out var cached)) return cached;
             var list = new List<FieldInfo>();
-            for (var t = type; t != null && t != typeof(object); t = t.BaseType)
-            {
-                if (engineBases && (t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(ScriptableObject))) break;
+            for (var t = type; t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    var ft = f.FieldType;
-                    if (ft.IsPrimitive || ft.IsEnum || ft == typeof(string) || ft.IsPointer || (ft.IsValueType && !IsUserSerializable(ft))) continue;
-                    list.Add(f);
-                }
-            }
+                    if (!f.FieldType.IsValueType && f.FieldType != typeof(string) && !f.FieldType.IsPointer) list.Add(f);
             return s_fields[type] = list.ToArray();
         }
     }
 
-    internal static bool IsUserSerializable(Type t) =>
-        t.IsSerializable && !t.IsPrimitive && !t.IsEnum && !t.IsArray && t != typeof(string) && !typeof(Delegate).IsAssignableFrom(t)
-        && t.Assembly != typeof(Object).Assembly && !(t.Namespace ?? "").StartsWith("System") && t.Assembly != typeof(object).Assembly;
-
     static void RemapFields(Component c, Dictionary<object, object> map)
     {
-        foreach (var f in RefFields(c.GetType(), true))
+        foreach (var f in RefFields(c.GetType()))
         {
             var v = f.GetValue(c);
-            var r = Remap(v, map, 0);
+            var r = Remap(v, map);
             if (!ReferenceEquals(v, r)) f.SetValue(c, r);
         }
     }
 
-    static readonly MethodInfo s_memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-
-    static object Remap(object v, Dictionary<object, object> map, int depth)
+    static object Remap(object v, Dictionary<object, object> map)
     {
-        if (v == null || depth > 8) return v;
         if (v is Object) return map.TryGetValue(v, out var m) ? m : v;
+        if (!(v is IList list)) return v;
         var t = v.GetType();
-        if (v is IList list && (t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)))
-        {
-            var et = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
-            // Lists and arrays are serialized by value, so a clone always gets its own copy.
-            var vals = new object[list.Count];
-            for (int i = 0; i < vals.Length; i++) vals[i] = Remap(list[i], map, depth + 1);
-            if (t.IsArray) { var a = Array.CreateInstance(et, vals.Length); for (int i = 0; i < vals.Length; i++) a.SetValue(vals[i], i); return a; }
-            var nl = (IList)Activator.CreateInstance(t);
-            foreach (var x in vals) nl.Add(x);
-            return nl;
-        }
-        if (!IsUserSerializable(t)) return v;
-        object copy = null;
-        foreach (var f in RefFields(t, false))
-        {
-            var e = f.GetValue(copy ?? v);
-            var r = Remap(e, map, depth + 1);
-            if (ReferenceEquals(e, r)) continue;
-            if (copy == null) copy = s_memberwise.Invoke(v, null);
-            f.SetValue(copy, r);
-        }
-        return copy ?? v;
+        // Lists and arrays are serialized by value, so a clone always gets its own copy.
+        if (t.IsArray) { var a = Array.CreateInstance(t.GetElementType(), list.Count); for (int i = 0; i < a.Length; i++) a.SetValue(Remap(list[i], map), i); return a; }
+        if (!t.IsGenericType || t.GetGenericTypeDefinition() != typeof(List<>)) return v;
+        var nl = (IList)Activator.CreateInstance(t);
+        foreach (var x in list) nl.Add(Remap(x, map));
+        return nl;
     }
 
     // ---- Destroy ----
@@ -215,11 +180,10 @@ public partial class Object
         if (IsAsset(obj)) { Debug.LogError("Destroying assets is not permitted to avoid data loss."); return; }
         Frames.QueueDestroy(obj, t);
     }
-    public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+    public static void DestroyImmediate(Object obj)
     {
         if (obj == null) return;
-        if (!allowDestroyingAssets && IsAsset(obj)) { Debug.LogError("Destroying assets is not permitted to avoid data loss."); return; }
+        if (IsAsset(obj)) { Debug.LogError("Destroying assets is not permitted to avoid data loss."); return; }
         DestroyNow(obj);
     }
 
@@ -302,10 +266,9 @@ internal sealed class RefEq : IEqualityComparer<object>
 /// <summary>Scriptable data object. CreateInstance and Instantiate send Awake and OnEnable; destroying sends OnDisable and OnDestroy.</summary>
 public partial class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-    public static ScriptableObject CreateInstance(Type type)
+    public static T CreateInstance<T>() where T : ScriptableObject
     {
-        var o = (ScriptableObject)Activator.CreateInstance(type, true);
+        var o = (T)Activator.CreateInstance(typeof(T), true);
         Send(o, "Awake");
         Send(o, "OnEnable");
         return o;
@@ -328,4 +291,3 @@ public partial class UnityException : Exception { public UnityException(string m
 public partial class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
 
 [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed partial class HideInInspector : Attribute { }

@@ -4,82 +4,50 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public enum TextureFormat { Alpha8, RGB24, RGBA32, ARGB32, DXT1, DXT5, BGRA32, RGBAHalf, RGBAFloat }
-public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Default, DefaultHDR, ARGBFloat, RFloat, R8 }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum TextureFormat { RGBA32 }
+public enum RenderTextureFormat { ARGB32, Default }
+public enum FilterMode { Point, Bilinear }
+public enum TextureWrapMode { Repeat, Clamp }
 public enum SpriteMeshType { FullRect, Tight }
 
-/// <summary>Shaders are names only; property ids map back to their names.</summary>
+/// <summary>Shaders are names only.</summary>
 public sealed partial class Shader : Object
 {
-    static readonly List<string> s_ids = new();
     public static Shader Find(string name) => new() { name = name };
-    public static int PropertyToID(string name) { lock (s_ids) { if (!s_ids.Contains(name)) s_ids.Add(name); return s_ids.IndexOf(name) + 1; } }
-    internal static string Name(int id) { lock (s_ids) return id > 0 && id <= s_ids.Count ? s_ids[id - 1] : "#" + id; }
 }
 
 /// <summary>Named values shared by Material and MaterialPropertyBlock.</summary>
 public abstract partial class PropertyValues : Object
 {
     internal Dictionary<string, object> m_props = new();
-    T Get<T>(string n, T fallback = default) => m_props.TryGetValue(n, out var v) && v is T t ? t : fallback;
+    T Get<T>(string n) => m_props.TryGetValue(n, out var v) && v is T t ? t : default;
     public bool HasProperty(string name) => m_props.ContainsKey(name);
     public void SetColor(string name, Color value) => m_props[name] = value;
-    public void SetColor(int nameID, Color value) => SetColor(Shader.Name(nameID), value);
     public Color GetColor(string name) => Get<Color>(name);
-    public Color GetColor(int nameID) => GetColor(Shader.Name(nameID));
     public void SetTexture(string name, Texture value) => m_props[name] = value;
-    public void SetTexture(int nameID, Texture value) => SetTexture(Shader.Name(nameID), value);
     public Texture GetTexture(string name) => Get<Texture>(name);
-    public Texture GetTexture(int nameID) => GetTexture(Shader.Name(nameID));
-    public void SetFloat(string name, float value) => m_props[name] = value;
-    public void SetFloat(int nameID, float value) => SetFloat(Shader.Name(nameID), value);
-    public float GetFloat(string name) => Get<float>(name);
-    public float GetFloat(int nameID) => GetFloat(Shader.Name(nameID));
-    public void SetInt(string name, int value) => SetFloat(name, value);
-    public int GetInt(string name) => (int)GetFloat(name);
-    public void SetVector(string name, Vector4 value) => m_props[name] = value;
-    public Vector4 GetVector(string name) => Get<Vector4>(name);
     internal override void AfterClone() => m_props = new(m_props);
 }
 
 /// <summary>Keeps the values it is given; nothing is drawn. color is "_Color" (white until set), mainTexture "_MainTex".</summary>
 public partial class Material : PropertyValues
 {
-    internal HashSet<string> m_keywords = new();
     internal Renderer m_instanceOf;
     public Material(Shader shader) { this.shader = shader; }
-    public Material(Material source) { shader = source.shader; name = source.name; CopyPropertiesFromMaterial(source); }
+    public Material(Material source) { shader = source.shader; name = source.name; m_props = new(source.m_props); }
     public Shader shader { get; set; }
-    public int renderQueue { get; set; } = -1;
     public Color color { get => HasProperty("_Color") ? GetColor("_Color") : Color.white; set => SetColor("_Color", value); }
     public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-    public void EnableKeyword(string k) => m_keywords.Add(k);
-    public void DisableKeyword(string k) => m_keywords.Remove(k);
-    public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
-    public void CopyPropertiesFromMaterial(Material m) { m_props = new(m.m_props); m_keywords = new(m.m_keywords); }
-    internal override void AfterClone() { CopyPropertiesFromMaterial(this); m_instanceOf = null; }
+    internal override void AfterClone() { base.AfterClone(); m_instanceOf = null; }
 }
 
-/// <summary>Per-renderer values; keeps what is set until Clear.</summary>
+/// <summary>Per-renderer values; keeps what is set.</summary>
 public sealed partial class MaterialPropertyBlock : PropertyValues
 {
     public bool isEmpty => m_props.Count == 0;
-    public void Clear() => m_props.Clear();
 }
 
-public partial class Mesh : Object
-{
-    public Vector3[] vertices { get; set; } = new Vector3[0];
-    public int[] triangles { get; set; } = new int[0];
-    public Vector2[] uv { get; set; } = new Vector2[0];
-    public Bounds bounds { get; set; }
-    public int vertexCount => vertices.Length;
-    public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; uv = new Vector2[0]; bounds = default; }
-    public void RecalculateBounds() { var b = new Bounds(vertices.Length > 0 ? vertices[0] : default, default); foreach (var v in vertices) b.Encapsulate(v); bounds = b; }
-    public void RecalculateNormals() { }
-}
+public partial class Mesh : Object { }
 
 /// <summary>
 /// Pixels are width * height Color32, rows from the bottom. A Texture2D keeps a readable copy
@@ -89,8 +57,8 @@ public partial class Texture : Object
 {
     internal int m_width, m_height;
     internal Color32[] m_gpu;
-    public virtual int width { get => m_width; set => m_width = value; }
-    public virtual int height { get => m_height; set => m_height = value; }
+    public int width => m_width;
+    public int height => m_height;
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     public TextureWrapMode wrapMode { get; set; }
     internal Color32[] Gpu() { int n = Math.Max(0, m_width * m_height); if (m_gpu?.Length != n) m_gpu = new Color32[n]; return m_gpu; }
@@ -100,18 +68,14 @@ public partial class Texture : Object
 public partial class Texture2D : Texture
 {
     Color32[] m_cpu;
-    static Texture2D s_white;
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
-        m_width = width; m_height = height; format = textureFormat;
+        m_width = width; m_height = height;
         m_cpu = new Color32[Math.Max(0, width * height)];
         m_gpu = new Color32[m_cpu.Length];
     }
-    public TextureFormat format { get; }
     public bool isReadable => m_cpu != null;
-    /// <summary>A 4x4 white asset texture.</summary>
-    public static Texture2D whiteTexture { get { if (s_white == null) { s_white = new(4, 4) { name = "UnityWhite", m_asset = true }; s_white.m_cpu = s_white.m_gpu = Array.ConvertAll(new int[16], _ => new Color32(255, 255, 255, 255)); } return s_white; } }
     Color32[] Cpu() => m_cpu ?? throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
     public Color32[] GetPixels32() => (Color32[])Cpu().Clone();
     public void SetPixels32(Color32[] colors)
@@ -120,8 +84,6 @@ public partial class Texture2D : Texture
         if (colors == null || colors.Length < c.Length) throw new ArgumentException("Array size must be at least width*height");
         Array.Copy(colors, c, c.Length);
     }
-    public Color GetPixel(int x, int y) { var c = Cpu(); return c.Length == 0 ? default : c[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)]; }
-    public void SetPixel(int x, int y, Color color) { var c = Cpu(); if (x >= 0 && y >= 0 && x < m_width && y < m_height) c[y * m_width + x] = color; }
     public void Apply() => Apply(true, false);
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
     {
@@ -151,15 +113,12 @@ public partial class RenderTexture : Texture
     /// <summary>Same size and settings as the given texture; its pixels are not copied.</summary>
     public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.m_width, textureToCopy.m_height, textureToCopy.depth, textureToCopy.format)
     {
-        antiAliasing = textureToCopy.antiAliasing; filterMode = textureToCopy.filterMode; wrapMode = textureToCopy.wrapMode;
+        filterMode = textureToCopy.filterMode; wrapMode = textureToCopy.wrapMode;
     }
     public int depth { get; set; }
     public RenderTextureFormat format { get; set; }
-    public int antiAliasing { get; set; } = 1;
     /// <summary>What ReadPixels reads; Graphics.Blit sets it to its destination.</summary>
     public static RenderTexture active { get; set; }
-    public bool Create() { Gpu(); return true; }
-    public bool IsCreated() => m_gpu != null;
     /// <summary>Drops the pixels; they come back blank when the texture is next used.</summary>
     public void Release() => m_gpu = null;
     public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
@@ -185,7 +144,6 @@ public static partial class Graphics
             for (int x = 0; x < dest.m_width; x++)
                 d[y * dest.m_width + x] = s[y * source.m_height / dest.m_height * source.m_width + x * source.m_width / dest.m_width];
     }
-    public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
 }
 
 /// <summary>Create keeps the texture, rect, pivot (given normalized; read back in pixels, as in Unity) and pixelsPerUnit.</summary>
@@ -196,14 +154,12 @@ public sealed partial class Sprite : Object
         => new() { texture = texture, rect = rect, m_pivot = pivot, pixelsPerUnit = pixelsPerUnit };
     public Texture2D texture { get; private set; }
     public Rect rect { get; private set; }
-    public Rect textureRect => rect;
     public Vector2 pivot => new(m_pivot.x * rect.width, m_pivot.y * rect.height);
     public float pixelsPerUnit { get; private set; }
-    public Bounds bounds => new(new Vector3(rect.width / 2f - pivot.x, rect.height / 2f - pivot.y) / pixelsPerUnit, new Vector3(rect.width, rect.height) / pixelsPerUnit);
 }
 
 /// <summary>
-/// Keeps the values it is given. material/materials make a per-renderer copy of the shared
+/// Keeps the values it is given. material makes a per-renderer copy of the shared
 /// material on first use (named "... (Instance)") that then is the shared one, as in Unity.
 /// Property blocks are kept per material index (-1: the whole renderer). bounds: centre at
 /// transform.position, size lossyScale.
@@ -214,15 +170,12 @@ public partial class Renderer : Component
     Dictionary<int, Dictionary<string, object>> m_blocks = new();
     public bool enabled { get; set; } = true;
     public bool forceRenderingOff { get; set; }
-    public bool isVisible => enabled && !forceRenderingOff && m_go != null && m_go.activeInHierarchy;
     public int sortingLayerID { get; set; }
-    public string sortingLayerName { get; set; } = "Default";
     public int sortingOrder { get; set; }
     public Bounds bounds { get { var s = transform.lossyScale; return new(transform.position, new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z))); } }
     public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set { var a = m_materials.Length > 0 ? sharedMaterials : new Material[1]; a[0] = value; m_materials = a; } }
     public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value?.Clone() ?? new Material[0]; }
-    public Material material { get => Own(0); set => sharedMaterial = value; }
-    public Material[] materials { get { for (int i = 0; i < m_materials.Length; i++) Own(i); return sharedMaterials; } set => sharedMaterials = value; }
+    public Material material => Own(0);
 
     Material Own(int i)
     {
@@ -234,7 +187,6 @@ public partial class Renderer : Component
         return a[i];
     }
 
-    public bool HasPropertyBlock() => m_blocks.Count > 0;
     public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
     public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => properties.m_props = m_blocks.TryGetValue(materialIndex, out var d) ? new(d) : new();
     public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
@@ -252,9 +204,6 @@ public partial class ParticleSystemRenderer : Renderer { }
 public partial class SpriteRenderer : Renderer
 {
     public Sprite sprite { get; set; }
-    public Color color { get; set; } = Color.white;
-    public bool flipX { get; set; }
-    public bool flipY { get; set; }
 }
 
 /// <summary>mesh and sharedMesh are the same object here.</summary>
@@ -264,16 +213,8 @@ public sealed partial class MeshFilter : Component
     public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
-/// <summary>Keeps its settings; Render draws nothing.</summary>
+/// <summary>Keeps its target texture; nothing is drawn.</summary>
 public partial class Camera : Behaviour
 {
     public RenderTexture targetTexture { get; set; }
-    public float fieldOfView { get; set; } = 60f;
-    public bool orthographic { get; set; }
-    public float orthographicSize { get; set; } = 5f;
-    public float depth { get; set; }
-    public int cullingMask { get; set; } = -1;
-    public Color backgroundColor { get; set; }
-    public void Render() { }
-    public static Camera main => Array.Find(FindObjectsOfType<Camera>(), c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
 }

@@ -7,15 +7,9 @@ using System.Reflection;
 namespace UnityEngine;
 
 /// <summary>
-/// Assets by path, registered by the game stand-in.
-/// <para>Building prefabs: set <see cref="BuildingAssets"/> to true, build the GameObjects (new
-/// GameObject, AddComponent, SetParent, Instantiate of other prefabs...), set it back to false,
-/// then <see cref="Register"/> each root under its path. Objects built in asset mode belong to no
-/// scene, get no Awake/OnEnable/Start, are never destroyed by a scene unload, and Destroy refuses
-/// them (as it refuses assets). Instantiate of such a prefab makes a live object in the active
-/// scene that gets its messages. Register also turns an already-built GameObject into an asset
-/// (it leaves its scene; messages it already got are not undone).</para>
-/// <para>Load&lt;T&gt; of a path holding a GameObject returns its T component when T is a component type.</para>
+/// Assets by path, registered by the game stand-in. Prefabs are built with BuildingAssets on, then
+/// registered: they belong to no scene, get no messages, and Destroy refuses them; an Instantiate
+/// of one is live in the active scene. Load&lt;T&gt; of a GameObject returns its T component.
 /// </summary>
 public static partial class Resources
 {
@@ -39,37 +33,32 @@ public static partial class Resources
 
     static string Normalize(string path) => path.Replace('\\', '/').Trim('/');
 
-    public static Object Load(string path) => s_assets.TryGetValue(Normalize(path), out var o) && o != null ? o : null;
-    public static Object Load(string path, Type systemTypeInstance)
+    public static T Load<T>(string path) where T : Object
     {
-        var o = Load(path);
-        if (o == null || systemTypeInstance.IsInstanceOfType(o)) return o;
-        return o is GameObject g && typeof(Component).IsAssignableFrom(systemTypeInstance) ? g.GetComponent(systemTypeInstance) : null;
+        if (!s_assets.TryGetValue(Normalize(path), out var o) || o == null) return null;
+        return o as T ?? (o is GameObject g && typeof(Component).IsAssignableFrom(typeof(T)) ? g.GetComponent<T>() : null);
     }
-    public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
     /// <summary>Every live object of the type: scene objects, inactive ones and assets included.</summary>
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Cast<T>(Object.Find(typeof(T), false, true));
-    public static Object[] FindObjectsOfTypeAll(Type type) => Object.Find(type, false, true);
 }
 
 /// <summary>
 /// Copies serialized fields (public ones and [SerializeField] ones, not [NonSerialized], static
-/// or readonly; of serializable types) by name. Engine objects are kept by identity; lists,
-/// arrays and [Serializable] values are copied. ToJson returns a small JSON key into a table of
-/// the copied values rather than the full JSON text; FromJsonOverwrite and FromJson read it back.
+/// or readonly; of serializable types) by name. Engine objects are kept by identity; lists and
+/// arrays are copied. ToJson returns a small JSON key into a table of the copied values rather
+/// than the full JSON text; FromJsonOverwrite reads it back.
 /// </summary>
 public static partial class JsonUtility
 {
     static readonly Dictionary<string, Dictionary<string, object>> s_table = new();
     static int s_next;
 
-    public static string ToJson(object obj) => ToJson(obj, false);
-    public static string ToJson(object obj, bool prettyPrint)
+    public static string ToJson(object obj)
     {
         if (obj == null) return "";
         var values = new Dictionary<string, object>();
-        foreach (var f in Fields(obj.GetType())) values[f.Name] = Copy(f.GetValue(obj), 0);
+        foreach (var f in Fields(obj.GetType())) values[f.Name] = Copy(f.GetValue(obj));
         string key = "{\"$standInSnapshot\":" + (++s_next) + "}";
         lock (s_table) s_table[key] = values;
         return key;
@@ -83,16 +72,7 @@ public static partial class JsonUtility
         lock (s_table) if (!s_table.TryGetValue(json, out values)) throw new ArgumentException("JSON parse error: this stand-in reads only text made by its own ToJson.");
         foreach (var f in Fields(objectToOverwrite.GetType()))
             if (values.TryGetValue(f.Name, out var v) && (v == null ? !f.FieldType.IsValueType : f.FieldType.IsInstanceOfType(v)))
-                f.SetValue(objectToOverwrite, Copy(v, 0));
-    }
-
-    public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-    public static object FromJson(string json, Type type)
-    {
-        if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
-        var o = Activator.CreateInstance(type, true);
-        FromJsonOverwrite(json, o);
-        return o;
+                f.SetValue(objectToOverwrite, Copy(v));
     }
 
     static readonly Dictionary<Type, List<FieldInfo>> s_fields = new();
@@ -119,27 +99,15 @@ public static partial class JsonUtility
         return Elem(t);
     }
     static bool Elem(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
-        || (t.Namespace == "UnityEngine" && t.IsValueType) || Object.IsUserSerializable(t) && !t.IsGenericType;
+        || (t.Namespace == "UnityEngine" && t.IsValueType);
 
-    static object Copy(object v, int depth)
+    /// <summary>Arrays and lists (of the element types above) get a copy; other values are kept.</summary>
+    static object Copy(object v)
     {
-        if (v == null || v is Object || v is string || depth > 10) return v;
-        var t = v.GetType();
-        if (t.IsPrimitive || t.IsEnum || (t.IsValueType && t.Namespace == "UnityEngine")) return v;
-        if (v is Array a)
-        {
-            var c = Array.CreateInstance(t.GetElementType(), a.Length);
-            for (int i = 0; i < a.Length; i++) c.SetValue(Copy(a.GetValue(i), depth + 1), i);
-            return c;
-        }
-        if (v is IList l)
-        {
-            var c = (IList)Activator.CreateInstance(t);
-            foreach (var x in l) c.Add(Copy(x, depth + 1));
-            return c;
-        }
-        var o = Activator.CreateInstance(t, true);
-        foreach (var f in Fields(t)) f.SetValue(o, Copy(f.GetValue(v), depth + 1));
-        return o;
+        if (v is Array a) return a.Clone();
+        if (!(v is IList l)) return v;
+        var c = (IList)Activator.CreateInstance(v.GetType());
+        foreach (var x in l) c.Add(x);
+        return c;
     }
 }

@@ -19,17 +19,7 @@ public partial struct Scene : IEquatable<Scene>
     readonly int m_handle;
     internal Scene(SceneInfo info) { m_handle = info?.handle ?? 0; }
     internal SceneInfo Info => SceneManager.Info(m_handle);
-    public int handle => m_handle;
     public string name => Info?.name;
-    public bool isLoaded => Info?.loaded ?? false;
-    public bool IsValid() => Info != null;
-    public GameObject[] GetRootGameObjects()
-    {
-        var info = Info;
-        return GameObject.Live().FindAll(g => g.m_transform.m_parent == null && !g.m_assetRoot && g.m_scene == info && info != null).ToArray();
-    }
-    public static bool operator ==(Scene a, Scene b) => a.m_handle == b.m_handle;
-    public static bool operator !=(Scene a, Scene b) => a.m_handle != b.m_handle;
     public bool Equals(Scene other) => m_handle == other.m_handle;
     public override bool Equals(object other) => other is Scene s && Equals(s);
     public override int GetHashCode() => m_handle;
@@ -37,11 +27,9 @@ public partial struct Scene : IEquatable<Scene>
 }
 
 /// <summary>
-/// Scenes load at once. The content of a scene is built in code: RegisterSceneBuilder(name,
-/// builder) gives the builder that LoadScene runs with the new scene active, so the objects it
-/// creates belong to it. Components added while a builder runs get Awake/OnEnable after it
-/// returns, in the order added, as a scene file's objects do. At start a scene named "Startup"
-/// is loaded and active (the loader's objects live there until DontDestroyOnLoad moves them).
+/// Scenes load at once, built in code by the builder registered for the name, which LoadScene runs
+/// with the new scene active. Components added meanwhile get Awake/OnEnable after it returns, in
+/// the order added, as a scene file's objects do. At start a scene "Startup" is loaded and active.
 /// </summary>
 public static partial class SceneManager
 {
@@ -53,7 +41,6 @@ public static partial class SceneManager
 
     public static event Action<Scene, LoadSceneMode> sceneLoaded;
     public static event Action<Scene> sceneUnloaded;
-    public static event Action<Scene, Scene> activeSceneChanged;
 
     static SceneInfo Create(string name, bool listed)
     {
@@ -70,19 +57,8 @@ public static partial class SceneManager
     /// <summary>Registers (or replaces) the code that builds the scene of that name.</summary>
     public static void RegisterSceneBuilder(string name, Action builder) => s_builders[name] = builder;
 
-    public static int sceneCount => s_loaded.Count;
     public static Scene GetActiveScene() => new Scene(ActiveInfo);
-    public static Scene GetSceneAt(int index) => new Scene(s_loaded[index]);
     public static Scene GetSceneByName(string name) => new Scene(s_loaded.Find(s => s.name == name));
-    public static bool SetActiveScene(Scene scene)
-    {
-        var info = scene.Info;
-        if (info == null || !info.loaded || info == s_dontDestroy) return false;
-        var old = GetActiveScene();
-        s_active = info;
-        if (old != scene) activeSceneChanged?.Invoke(old, scene);
-        return true;
-    }
 
     /// <summary>
     /// Single: unloads every loaded scene first (each raises sceneUnloaded after its objects are
@@ -119,7 +95,6 @@ public static partial class SceneManager
             }
             if (mode == LoadSceneMode.Additive && previous != null && previous.loaded) s_active = previous;
         }
-        if (s_active == created) activeSceneChanged?.Invoke(new Scene(previous), scene);
         sceneLoaded?.Invoke(scene, mode);
     }
 
@@ -132,8 +107,6 @@ public static partial class SceneManager
         Unload(info);
         return true;
     }
-    public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadScene(sceneName) ? new AsyncOperation() : null;
-    public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadScene(scene) ? new AsyncOperation() : null;
 
     static void Unload(SceneInfo info)
     {

@@ -5,8 +5,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine;
 
-public enum Space { World, Self }
-
 /// <summary>
 /// Position, rotation and scale, local to the parent; world values are composed up the
 /// parent chain (scale, then rotation, then translation). foreach visits the children.
@@ -38,9 +36,8 @@ public partial class Transform : Component, IEnumerable
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
-    public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward => rotation * Vector3.forward;
 
     public Vector3 TransformPoint(Vector3 p)
     {
@@ -57,55 +54,20 @@ public partial class Transform : Component, IEnumerable
         var q = m_localRotation * Vector3.Scale(m_localScale, v);
         return m_parent == null ? q : m_parent.TransformVector(q);
     }
-    public Vector3 InverseTransformVector(Vector3 v)
-    {
-        var q = m_parent == null ? v : m_parent.InverseTransformVector(v);
-        return Unscale(Quaternion.Inverse(m_localRotation) * q);
-    }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     Vector3 Unscale(Vector3 v) => new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
 
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.World ? t : TransformDirection(t);
-    public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-    public void Rotate(Vector3 eulers, Space relativeTo)
-    {
-        var q = Quaternion.Euler(eulers);
-        if (relativeTo == Space.Self) m_localRotation = m_localRotation * q;
-        else rotation = q * rotation;
-    }
-    public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-    {
-        if (relativeTo == Space.Self) m_localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-        else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-    }
     public void RotateAround(Vector3 point, Vector3 axis, float angle)
     {
         var q = Quaternion.AngleAxis(angle, axis);
         position = point + q * (position - point);
         rotation = q * rotation;
     }
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
 
     // ---- Hierarchy ----
     public Transform parent { get => m_parent; set => SetParent(value, true); }
     public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
     public int childCount => m_children.Count;
     public Transform GetChild(int index) => m_children[index];
-    public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-    public void SetSiblingIndex(int index)
-    {
-        if (m_parent == null) return;
-        var list = m_parent.m_children;
-        list.Remove(this);
-        list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-    }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     public bool IsChildOf(Transform parent)
     {
         for (var t = this; t != null; t = t.m_parent) if (t == parent) return true;
