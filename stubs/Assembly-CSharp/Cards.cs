@@ -202,8 +202,12 @@ namespace DiskCardGame
             return 0;
         }
 
+        // Seconds the death animations take (the gravestone's fall ends at 0.45 s).
+        private const float DeathAnimationLength = 0.5f;
+
         // The card dies: its model plays its death and the board's other trigger receivers answer
-        // while it still holds its slot; then it leaves the slot and is destroyed.
+        // while it still holds its slot; once the animation has played it leaves the slot and is
+        // destroyed.
         public IEnumerator Die(bool wasSacrifice, PlayableCard killer = null, bool playSound = true)
         {
             CardSlot deathSlot = Slot;
@@ -215,6 +219,7 @@ namespace DiskCardGame
                 if (receiver != null && receiver.RespondsToOtherCardDie(this, deathSlot, fromCombat, killer))
                     yield return receiver.OnOtherCardDie(this, deathSlot, fromCombat, killer);
             }
+            yield return new WaitForSeconds(DeathAnimationLength);
             UnassignFromSlot();
             Destroy(gameObject);
         }

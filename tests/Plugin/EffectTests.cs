@@ -195,6 +195,16 @@ public class EffectTests
             Assert.Equal(["death_right"], selectable.GetComponent<Animator>().TriggerHistory);
             Assert.Equal(90f, selectableStone.cardRenderer.transform.localEulerAngles.x, 1);
             Assert.True(selectableStone.deathParticles.isPlaying);
+
+            // A gravestone that dies on the board falls before it leaves its slot.
+            PlayableCard grave = Game.Place(GameContent.UndeadCard, 2);
+            var stone = (GravestoneCardAnimationController)grave.Anim;
+            BoardManager.Instance.StartCoroutine(grave.Die(false));
+            Frames.RunSeconds(0.45f);
+            Assert.Equal(90f, stone.cardRenderer.transform.localEulerAngles.x, 1);
+            Assert.True(stone.deathParticles.isPlaying);
+            Frames.RunSeconds(1f);
+            Assert.True(grave == null);
             Assert.Empty(exceptions);
         }
         finally
