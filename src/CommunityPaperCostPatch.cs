@@ -26,15 +26,15 @@ internal static class CommunityPaperCostPatch
             "CardCostRender", "FinalCostSprite", null);
         var parameters = formatCost?.GetParameters();
         // Only a FinalCostSprite taking a CardInfo, a PlayableCard, an enum with
-        // OversizedCostDecal and an int, and returning a Sprite, is used. Otherwise nothing is
-        // patched.
+        // OversizedCostDecal and an int, and returning a Sprite, is used. Otherwise the patch
+        // applies only to draw the canvas cost, whose own builder the canvas patch skips.
         if (formatCost?.ReturnType != typeof(Sprite) || parameters.Length != 4 ||
             parameters[0].ParameterType != typeof(CardInfo) ||
             parameters[1].ParameterType != typeof(PlayableCard) ||
             !parameters[2].ParameterType.IsEnum ||
             parameters[3].ParameterType != typeof(int) ||
             !System.Enum.IsDefined(parameters[2].ParameterType, "OversizedCostDecal"))
-            return false;
+            return CommunityCanvasCostPatch.Prepare();
         oversizedDecal = System.Enum.Parse(parameters[2].ParameterType, "OversizedCostDecal");
         return true;
     }
@@ -97,7 +97,7 @@ internal static class CommunityPaperCostPatch
 [HarmonyPatch]
 internal static class CommunityCanvasCostPatch
 {
-    private static bool Prepare() => TargetMethod() != null && CommunityCostReader.Current != null;
+    internal static bool Prepare() => TargetMethod() != null && CommunityCostReader.Current != null;
     private static MethodInfo TargetMethod() => CommunityPatchCompatibility.FindMethod(
         "CardCostRender", "CreateFullCostSprite",
         [typeof(CardDisplayer), typeof(CardRenderInfo), typeof(PlayableCard)]);

@@ -81,6 +81,8 @@ internal sealed class MagePortraitMotion : MonoBehaviour
                 WizardBattlePortraitPatches.PlayProjectileImpact(slot, destination, gem);
                 Pixelplacement.Tween.LocalScale(projectile.transform, Vector3.zero, 0.1f, 0f, Pixelplacement.Tween.EaseIn, Pixelplacement.Tween.LoopType.None, null, null, true);
                 Destroy(projectile, 0.2f);
+                // The material copy made when the colour was set goes with the projectile.
+                Destroy(projectile.GetComponent<Renderer>().material, 0.2f);
             }, true);
         }, false);
     }

@@ -1,5 +1,7 @@
+using System.Reflection;
 using DiskCardGame;
 using DiskCardGame.Patches;
+using HarmonyLib;
 using InscryptionAPI.Card;
 using InscryptionAPI.CardCosts;
 using InscryptionCommunityPatch.Card;
@@ -78,6 +80,44 @@ public class CostTests
 
         // Paper outside Part 1: the outside plug-in's oversized decal (128 wide, a 28-pixel row a cost).
         Assert.Equal(new Rect(0, 0, 128, 84), CostSprite(CardTemple.Nature).rect);
+    }
+
+    [Fact]
+    public void CanvasCostIsDrawnWhenTheOutsidePluginHasNoFinalCostSprite()
+    {
+        // The paper cost patch is applied again as if the outside plug-in had no FinalCostSprite.
+        var harmony = new Harmony(Plugin.GUID);
+        var hide = new Harmony("CostTests.NoFinalCostSprite");
+        MethodInfo display = AccessTools.Method(typeof(CardDisplayer), nameof(CardDisplayer.DisplayInfo));
+        void Repatch()
+        {
+            harmony.Unpatch(display, HarmonyPatchType.Transpiler, Plugin.GUID);
+            harmony.CreateClassProcessor(typeof(CommunityPaperCostPatch)).Patch();
+        }
+        hide.Patch(AccessTools.Method(typeof(CommunityPatchCompatibility), nameof(CommunityPatchCompatibility.FindDeclaredMethod)),
+            prefix: new HarmonyMethod(typeof(CostTests), nameof(HideFinalCostSprite)));
+        try
+        {
+            Repatch();
+            Game.LoadBoard();
+            Place(Costs(GameContent.WizardCard, 2, 0, 0), 0);
+            Place(Costs(GameContent.NatureCard, 2, 0, 0), 1);
+            // The canvas gets the composed sprite; paper keeps the game's own cost drawing.
+            Assert.Equal(new Rect(0, 0, 64, 28), CostSprite(CardTemple.Wizard).rect);
+            Assert.Same(Plugin.CardRenderCameras[(int)CardTemple.Nature].cardDisplayer.costTextures[1], CostSprite(CardTemple.Nature).texture);
+        }
+        finally
+        {
+            hide.UnpatchAll(hide.Id);
+            Repatch();
+        }
+    }
+
+    /// <summary>Prefix on FindDeclaredMethod: FinalCostSprite is not found; other lookups run as usual.</summary>
+    static bool HideFinalCostSprite(string method, ref MethodInfo __result)
+    {
+        __result = null;
+        return method != nameof(CardCostRender.FinalCostSprite);
     }
 
     [Fact]
