@@ -112,7 +112,7 @@ public static class CardRenderCameraPatches
         if (info?.FieldType != typeof(CardRenderInfo) ||
             code.Count(item => item.Calls(main)) != 1 || code.Count(item => item.Calls(emission)) != 1)
         {
-            Debug.LogWarning($"3DRenderer: could not locate both snapshot texture assignments.");
+            Debug.LogWarning("3DRenderer: could not locate both snapshot texture assignments.");
             return code;
         }
 
@@ -172,37 +172,37 @@ public static class CardRenderCameraPatches
     [HarmonyBefore("community.inscryption.patch")]
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardRenderCamera.LiveRenderCard))]
-    private static void GetLiveRenderCamera(ref CardRenderCamera __instance, RenderStatsLayer layer)
+    private static void RouteLiveRenderCard(ref CardRenderCamera __instance, RenderStatsLayer layer)
     {
         if (Plugin.CardRenderCameras == null)
             return;
 
         // Route by the requested layer so these calls never depend on pool ordering.
         if (layer is CanvasRenderStatsLayer)
-            __instance = Plugin.CardRenderCameras[3];
+            __instance = Plugin.CardRenderCameras[(int)CardTemple.Wizard];
         else if (layer is PaperRenderStatsLayer)
-            __instance = Plugin.CardRenderCameras[0];
+            __instance = Plugin.CardRenderCameras[(int)CardTemple.Nature];
         else if (layer is GravestoneRenderStatsLayer)
-            __instance = Plugin.CardRenderCameras[1];
+            __instance = Plugin.CardRenderCameras[(int)CardTemple.Undead];
         else if (layer is DiskRenderStatsLayer)
-            __instance = Plugin.CardRenderCameras[2];
+            __instance = Plugin.CardRenderCameras[(int)CardTemple.Tech];
     }
 
     // Harmony patches one target per patch method, so each call gets its own routing prefix.
     [HarmonyBefore("community.inscryption.patch")]
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardRenderCamera.GetLiveRenderCamera))]
-    private static void RouteGetLiveRenderCamera(ref CardRenderCamera __instance, RenderStatsLayer layer) => GetLiveRenderCamera(ref __instance, layer);
+    private static void RouteGetLiveRenderCamera(ref CardRenderCamera __instance, RenderStatsLayer layer) => RouteLiveRenderCard(ref __instance, layer);
 
     [HarmonyBefore("community.inscryption.patch")]
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardRenderCamera.StopLiveRenderCard))]
-    private static void RouteStopLiveRenderCard(ref CardRenderCamera __instance, RenderStatsLayer layer) => GetLiveRenderCamera(ref __instance, layer);
+    private static void RouteStopLiveRenderCard(ref CardRenderCamera __instance, RenderStatsLayer layer) => RouteLiveRenderCard(ref __instance, layer);
 
     [HarmonyBefore("community.inscryption.patch")]
     [HarmonyPrefix]
     [HarmonyPatch(nameof(CardRenderCamera.QueueStatsLayerForRender))]
-    private static void RouteQueueStatsLayerForRender(ref CardRenderCamera __instance, RenderStatsLayer layer) => GetLiveRenderCamera(ref __instance, layer);
+    private static void RouteQueueStatsLayerForRender(ref CardRenderCamera __instance, RenderStatsLayer layer) => RouteLiveRenderCard(ref __instance, layer);
 
     [HarmonyPostfix]
     [HarmonyPatch(typeof(RenderStatsLayer), nameof(RenderStatsLayer.AssignCopiedRenderTexture))]

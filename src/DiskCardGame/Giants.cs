@@ -3,10 +3,7 @@ using UnityEngine;
 
 namespace DiskCardGame;
 
-// Giant cards.
+// Giant cards: subclasses that add nothing to their base types.
 public class GiantDiskCardAnimationController : DiskCardAnimationController;
-/// <summary>
-/// Subclasses that add nothing to their base types.
-/// </summary>
 public class GiantGravestoneCardAnimationController : GravestoneCardAnimationController;
 public class GiantWizardCardAnimationController : WizardCardAnimationController;

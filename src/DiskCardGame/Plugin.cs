@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace DiskCardGame
 {
@@ -39,36 +40,28 @@ namespace DiskCardGame
             Config.UsingDiskLatchAbility = base.Config.Bind("Renderer", "Using Disk Latch Ability", true, "Toggle whether to use disk renderer for latch ability.").Value;
             Config.UsingWizard3DPortraits = base.Config.Bind("Renderer", "Using Wizard 3D Portraits", true, "Use Wizard portraits and slot stats on both sides of non-Magnificus boards.").Value;
 
-            // Redirect only the unavailable managed dependency; Unity bundles mscorlib.
-            System.AppDomain.CurrentDomain.AssemblyResolve += ResolveEmitAssembly;
-            try
-            {
-                harmony.PatchAll(typeof(Plugin).Assembly);
-            }
-            finally
-            {
-                System.AppDomain.CurrentDomain.AssemblyResolve -= ResolveEmitAssembly;
-            }
-            UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
-            UnityEngine.SceneManagement.SceneManager.sceneUnloaded += OnSceneUnloaded;
+            ApplyPatches();
+            SceneManager.sceneLoaded += OnSceneLoaded;
+            SceneManager.sceneUnloaded += OnSceneUnloaded;
 
             Logger.LogInfo($"Loaded {NAME} {VERSION}");
         }
 
         private static void ApplyPatches()
         {
-            System.AppDomain.CurrentDomain.AssemblyResolve += ResolveEmitAssembly;
+            // Redirect only the unavailable managed dependency; Unity bundles mscorlib.
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveEmitAssembly;
             try
             {
                 harmony.PatchAll(typeof(Plugin).Assembly);
             }
             finally
             {
-                System.AppDomain.CurrentDomain.AssemblyResolve -= ResolveEmitAssembly;
+                AppDomain.CurrentDomain.AssemblyResolve -= ResolveEmitAssembly;
             }
         }
 
-        private static Assembly ResolveEmitAssembly(object sender, System.ResolveEventArgs args)
+        private static Assembly ResolveEmitAssembly(object sender, ResolveEventArgs args)
         {
             // Answer only for this assembly's request of that one name, and only when the core
             // library is mscorlib. Otherwise return null so other resolvers can try.
@@ -80,11 +73,11 @@ namespace DiskCardGame
             return typeof(object).Assembly;
         }
 
-        private void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             // Additive loads keep the cameras that are already set up. Only single-mode loads
             // rebuild them.
-            if (mode == UnityEngine.SceneManagement.LoadSceneMode.Additive)
+            if (mode == LoadSceneMode.Additive)
                 return;
 
             // Every slot starts as the scene's own camera, one per CardTemple value; only the
@@ -102,64 +95,64 @@ namespace DiskCardGame
                 bool ownsMagnificusCamera = loadedCameraName.ToLowerInvariant().Contains("magnificus");
 
                 // The scene's camera keeps the index of its own style. A plain camera stays at
-                // index 0, so the base prefab is only created when the scene camera belongs to
-                // another style. This and the loop below assume Nature is 0 and Wizard is 3.
+                // Nature's index, so the base prefab is only created when the scene camera belongs
+                // to another style.
                 if (ownsGrimoraCamera || ownsP3Camera || ownsMagnificusCamera)
-                    CardRenderCameras[0] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera").GetComponent<CardRenderCamera>(), parent);
+                    CardRenderCameras[(int)CardTemple.Nature] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera").GetComponent<CardRenderCamera>(), parent);
                 if (!ownsGrimoraCamera)
-                    CardRenderCameras[1] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera_Grimora").GetComponent<CardRenderCamera>(), parent);
+                    CardRenderCameras[(int)CardTemple.Undead] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera_Grimora").GetComponent<CardRenderCamera>(), parent);
                 if (!ownsP3Camera)
-                    CardRenderCameras[2] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera_Part3").GetComponent<CardRenderCamera>(), parent);
+                    CardRenderCameras[(int)CardTemple.Tech] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera_Part3").GetComponent<CardRenderCamera>(), parent);
                 if (!ownsMagnificusCamera)
-                    CardRenderCameras[3] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera_Magnificus").GetComponent<CardRenderCamera>(), parent);
+                    CardRenderCameras[(int)CardTemple.Wizard] = Instantiate(Resources.Load<GameObject>("Prefabs/Cards/CardRenderCamera_Magnificus").GetComponent<CardRenderCamera>(), parent);
                 for (int templeIndex = 0; templeIndex < CardRenderCameras.Length; templeIndex++)
                 {
-                    CardRenderCamera renderer = CardRenderCameras[templeIndex];
+                    CardRenderCamera renderCamera = CardRenderCameras[templeIndex];
                     // Each render texture needs its own camera, so put each pair of cameras at a distance where they cannot see the other's objects.
-                    renderer.transform.localPosition += Vector3.up * 20 * templeIndex;
-                    CardDisplayer display = renderer.cardDisplayer;
+                    renderCamera.transform.localPosition += Vector3.up * 20 * templeIndex;
+                    CardDisplayer display = renderCamera.cardDisplayer;
                     // All four slots are filled before this loop, so Nature can read the Wizard
                     // camera's gem textures even though Wizard comes later.
                     if (templeIndex == (int)CardTemple.Nature)
                         display.gemCostTextures = CardRenderCameras[(int)CardTemple.Wizard].cardDisplayer.gemCostTextures;
                     else if (templeIndex == (int)CardTemple.Wizard)
                     {
-                        CardAbilityIcons modernIcons = display.GetComponentInChildren<CardAbilityIcons>(true);
+                        CardAbilityIcons wizardIcons = display.GetComponentInChildren<CardAbilityIcons>(true);
                         // Clone the Nature icon rig under the Wizard displayer so its merge and
                         // totem icons can be grafted onto the Wizard icons.
-                        CardAbilityIcons adaptiveIcons = Instantiate(CardRenderCameras[(int)CardTemple.Nature].cardDisplayer.GetComponentInChildren<CardAbilityIcons>(true), display.transform);
-                        foreach (GameObject defaultGroup in adaptiveIcons.defaultIconGroups)
+                        CardAbilityIcons natureIcons = Instantiate(CardRenderCameras[(int)CardTemple.Nature].cardDisplayer.GetComponentInChildren<CardAbilityIcons>(true), display.transform);
+                        foreach (GameObject defaultGroup in natureIcons.defaultIconGroups)
                         {
                             // Destroy only takes effect at the end of the frame. Detaching first
                             // keeps these groups out of the child-moving loop below.
                             defaultGroup.transform.SetParent(null);
                             Destroy(defaultGroup);
                         }
-                        modernIcons.mergeIcons = adaptiveIcons.mergeIcons;
-                        modernIcons.totemIcons = adaptiveIcons.totemIcons;
-                        modernIcons.emissiveTotemIcons = adaptiveIcons.emissiveTotemIcons;
-                        modernIcons.boonIcon = adaptiveIcons.boonIcon;
-                        modernIcons.emissiveIconMat = adaptiveIcons.emissiveIconMat;
-                        modernIcons.totemIconMat = adaptiveIcons.totemIconMat;
+                        wizardIcons.mergeIcons = natureIcons.mergeIcons;
+                        wizardIcons.totemIcons = natureIcons.totemIcons;
+                        wizardIcons.emissiveTotemIcons = natureIcons.emissiveTotemIcons;
+                        wizardIcons.boonIcon = natureIcons.boonIcon;
+                        wizardIcons.emissiveIconMat = natureIcons.emissiveIconMat;
+                        wizardIcons.totemIconMat = natureIcons.totemIconMat;
                         // Reparenting removes the child from this transform, so index 0 is always
                         // the next one. An index-based for loop would skip every other child.
-                        while (adaptiveIcons.transform.childCount > 0)
+                        while (natureIcons.transform.childCount > 0)
                         {
-                            Transform child = adaptiveIcons.transform.GetChild(0);
+                            Transform child = natureIcons.transform.GetChild(0);
                             // The world pose is kept, so the local position changes. The stored
                             // original position is refreshed to match the new parent.
-                            child.SetParent(modernIcons.transform, worldPositionStays: true);
+                            child.SetParent(wizardIcons.transform, worldPositionStays: true);
                             foreach (AbilityIconInteractable icon in child.GetComponentsInChildren<AbilityIconInteractable>(true))
                                 icon.OriginalLocalPosition = icon.transform.localPosition;
                         }
                         // At this point the clone has no children left, so only its empty root is
                         // destroyed.
-                        Destroy(adaptiveIcons.gameObject);
+                        Destroy(natureIcons.gameObject);
                         display.costTextures = CardRenderCameras[(int)CardTemple.Nature].cardDisplayer.costTextures;
                         display.boneCostTextures = CardRenderCameras[(int)CardTemple.Nature].cardDisplayer.boneCostTextures;
                     }
                     // Every camera is bound, including the scene's own one left in the array.
-                    snapshotOwner.Bind(renderer);
+                    snapshotOwner.Bind(renderCamera);
                 }
                 Logger.LogDebug("Instantiated card render cameras");
             }
@@ -246,10 +239,10 @@ namespace DiskCardGame
                         // MainModule is a view onto the particle system, so writing to this copy
                         // changes the system itself. Hierarchy scaling makes the particles follow
                         // the slot scale set above.
-                        ParticleSystem.MainModule location = slot.projectileSmoke.main;
-                        location.scalingMode = ParticleSystemScalingMode.Hierarchy;
-                        location = slot.projectileDust.main;
-                        location.scalingMode = ParticleSystemScalingMode.Hierarchy;
+                        ParticleSystem.MainModule main = slot.projectileSmoke.main;
+                        main.scalingMode = ParticleSystemScalingMode.Hierarchy;
+                        main = slot.projectileDust.main;
+                        main.scalingMode = ParticleSystemScalingMode.Hierarchy;
                         slot.gameObject.AddComponent<Patches.WizardSlotAbilityIcons>().Initialize(slot);
                         foreach (Renderer edgeRenderer in slot.glowEdgeRenderers)
                             edgeRenderer.forceRenderingOff = true;
@@ -259,7 +252,7 @@ namespace DiskCardGame
             }
         }
 
-        private void OnSceneUnloaded(UnityEngine.SceneManagement.Scene scene)
+        private void OnSceneUnloaded(Scene scene)
         {
             // Scenes that had no render camera were never registered, so they have nothing to
             // release.
@@ -270,8 +263,8 @@ namespace DiskCardGame
             }
         }
 
-        private readonly Dictionary<UnityEngine.SceneManagement.Scene, Patches.SceneSnapshotTextures> snapshotTexturesByScene
-            = new Dictionary<UnityEngine.SceneManagement.Scene, Patches.SceneSnapshotTextures>();
+        private readonly Dictionary<Scene, Patches.SceneSnapshotTextures> snapshotTexturesByScene
+            = new Dictionary<Scene, Patches.SceneSnapshotTextures>();
 
         public static class Config
         {
