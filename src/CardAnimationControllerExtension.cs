@@ -76,17 +76,17 @@ namespace DiskCardGame.Patches
 
 		public static void PlayGlitchOutAnimation(this CardAnimationController __instance)
 		{
-			if (__instance is PaperCardAnimationController) ((PaperCardAnimationController)__instance).PlayGlitchOutAnimation();
-			else if (__instance is GravestoneCardAnimationController) ((GravestoneCardAnimationController)__instance).PlayGlitchOutAnimation();
+			if (__instance is PaperCardAnimationController paper) paper.PlayGlitchOutAnimation();
+			else if (__instance is GravestoneCardAnimationController gravestone) gravestone.PlayGlitchOutAnimation();
 			else
 			{
-				if (__instance is WizardCardAnimationController)
+				if (__instance is WizardCardAnimationController wizard)
 				{
 					// The portrait is read when the delay ends, not now, and the null check covers
 					// a portrait that is already gone.
 					CustomCoroutine.WaitThenExecute(0.2f, () =>
 					{
-						WizardBattle3DPortrait portrait = ((WizardCardAnimationController)__instance).WizardPortrait;
+						WizardBattle3DPortrait portrait = wizard.WizardPortrait;
 						if (portrait != null) Object.Destroy(portrait.gameObject);
 					});
 				}
@@ -159,12 +159,12 @@ namespace DiskCardGame.Patches
 		/// </summary>
 		public static void Expand(this CardAnimationController __instance, bool immediate = false)
 		{
-			if (__instance is DiskCardAnimationController) ((DiskCardAnimationController)__instance).Expand(immediate);
+			if (__instance is DiskCardAnimationController disk) disk.Expand(immediate);
 		}
 
 		public static void Contract(this CardAnimationController __instance)
 		{
-			if (__instance is DiskCardAnimationController) ((DiskCardAnimationController)__instance).Contract();
+			if (__instance is DiskCardAnimationController disk) disk.Contract();
 		}
 
 		public static void SetHologramShown(this CardAnimationController __instance, bool shown, Material hologramMaterial = null)
@@ -254,7 +254,7 @@ namespace DiskCardGame.Patches
 			// checked to find Latch.
 			if (__originalMethod.DeclaringType.DeclaringType == typeof(Latch))
 			{
-				System.Reflection.MethodInfo resolveTargetSlot = AccessTools.Method(typeof(CardAnimationControllerExtensionPatches), "ResolveLatchAnim");
+				System.Reflection.MethodInfo resolveLatchAnim = AccessTools.Method(typeof(CardAnimationControllerExtensionPatches), "ResolveLatchAnim");
 				foreach (CodeInstruction ci in instructionList)
 				{
 					// Swapping isinst for a static call keeps the stack shape (one reference
@@ -263,7 +263,7 @@ namespace DiskCardGame.Patches
 					if (ci.Is(System.Reflection.Emit.OpCodes.Isinst, typeof(DiskCardAnimationController)))
 					{
 						ci.opcode = System.Reflection.Emit.OpCodes.Call;
-						ci.operand = resolveTargetSlot;
+						ci.operand = resolveLatchAnim;
 					}
 				}
 				return instructionList;
@@ -273,8 +273,8 @@ namespace DiskCardGame.Patches
 				// The replacement is found by name alone, so a static method here with the same
 				// name (property getters included, e.g. get_WeaponParent) must take the controller
 				// first, then the same arguments.
-				System.Reflection.MethodInfo dynamicMethod = typeof(CardAnimationControllerExtension).GetMethod(method.Name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly);
-				if (dynamicMethod == null) continue;
+				System.Reflection.MethodInfo extensionMethod = typeof(CardAnimationControllerExtension).GetMethod(method.Name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly);
+				if (extensionMethod == null) continue;
 				bool isConstrained = false;
 				// A constrained. prefix ties the call to its type, so a call preceded by one is
 				// left as it is.
@@ -360,7 +360,7 @@ namespace DiskCardGame.Patches
 				// The instance stays on the stack as the static method's first argument, so no
 				// other instruction needs changing.
 				instructionList[i].opcode = System.Reflection.Emit.OpCodes.Call;
-				instructionList[i].operand = dynamicMethod;
+				instructionList[i].operand = extensionMethod;
 			}
 			return instructionList;
 		}

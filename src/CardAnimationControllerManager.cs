@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
-using DiskCardGame;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -365,37 +364,37 @@ namespace DiskCardGame.Patches
             // A live-rendered paper layer is swapped back to a plain paper layer
             // unless the new card keeps the same animated portrait.
             if (Anim is PaperCardAnimationController &&
-                StatsLayer is RenderLiveStatsLayer watermarkLayer)
+                StatsLayer is RenderLiveStatsLayer liveLayer)
             {
-                CardInfo previousWatermarkedInfo = Card.Info;
-                bool reusesWatermark =
+                CardInfo previousInfo = Card.Info;
+                bool reusesLivePortrait =
                     replacement is PaperCardAnimationController &&
-                    info.appearanceBehaviour.Contains(watermarkLayer.Giant
+                    info.appearanceBehaviour.Contains(liveLayer.Giant
                         ? CardAppearanceBehaviour.Appearance.GiantAnimatedPortrait
                         : CardAppearanceBehaviour.Appearance.AnimatedPortrait) &&
-                    previousWatermarkedInfo?.AnimatedPortrait == info.AnimatedPortrait;
-                if (!reusesWatermark)
+                    previousInfo?.AnimatedPortrait == info.AnimatedPortrait;
+                if (!reusesLivePortrait)
                 {
-                    GameObject watermarkParent = watermarkLayer.gameObject;
-                    Renderer bendableRenderer = watermarkLayer.bendableCardRenderer;
-                    bool bendable = watermarkLayer.bendable;
-                    bool watermarkEnabled = watermarkLayer.enabled;
+                    GameObject liveLayerObject = liveLayer.gameObject;
+                    Renderer bendableRenderer = liveLayer.bendableCardRenderer;
+                    bool bendable = liveLayer.bendable;
+                    bool liveLayerEnabled = liveLayer.enabled;
 
                     // Disabled first and flagged to keep its material, so destroying it below does
                     // not disturb the shared card material.
-                    watermarkLayer.enabled = false;
-                    watermarkLayer.PreserveMaterialOnDestroy = true;
-                    foreach (SetMaterialTiling tinted in watermarkLayer.GetComponentsInChildren<SetMaterialTiling>(true))
+                    liveLayer.enabled = false;
+                    liveLayer.PreserveMaterialOnDestroy = true;
+                    foreach (SetMaterialTiling tiling in liveLayer.GetComponentsInChildren<SetMaterialTiling>(true))
                     {
                         // Only the base material's tiling offset is returned to zero.
-                        if (tinted.MaterialIndex == 0)
+                        if (tiling.MaterialIndex == 0)
                         {
-                            tinted.AdjustOffset(Vector2.zero);
+                            tiling.AdjustOffset(Vector2.zero);
                         }
                     }
 
                     System.Type appearanceType =
-                        watermarkLayer.Giant ? typeof(GiantAnimatedPortrait) : typeof(AnimatedPortrait);
+                        liveLayer.Giant ? typeof(GiantAnimatedPortrait) : typeof(AnimatedPortrait);
                     AnimatedPortrait sourcePortrait = GetComponents<AnimatedPortrait>()
                         .FirstOrDefault(item => item.GetType() == appearanceType);
                     if (sourcePortrait != null)
@@ -405,12 +404,12 @@ namespace DiskCardGame.Patches
                     CardRenderInfo renderInfo = Card.RenderInfo;
                     // Render info is cleared only if it still points at the outgoing card's
                     // portrait, so values set by other code survive.
-                    if (previousWatermarkedInfo != null && renderInfo.prefabPortrait == previousWatermarkedInfo.AnimatedPortrait)
+                    if (previousInfo != null && renderInfo.prefabPortrait == previousInfo.AnimatedPortrait)
                     {
                         renderInfo.prefabPortrait = null;
                         renderInfo.hidePortrait = false;
                     }
-                    if (watermarkLayer.Giant)
+                    if (liveLayer.Giant)
                     {
                         // The giant texture and the -0.034 abilities offset are reset only when
                         // they still hold exactly these values.
@@ -426,14 +425,14 @@ namespace DiskCardGame.Patches
                     // DestroyImmediate rather than Destroy: a deferred destroy would leave the
                     // live layer in place for the rest of the frame, where FindStatsLayer and the
                     // duplicate-type checks would still find it next to its replacement.
-                    UnityEngine.Object.DestroyImmediate(watermarkLayer);
+                    UnityEngine.Object.DestroyImmediate(liveLayer);
 
                     // The plain layer takes over the same object with the same bendable settings
                     // and enabled state.
-                    PaperRenderStatsLayer restoredLayer = watermarkParent.AddComponent<PaperRenderStatsLayer>();
+                    PaperRenderStatsLayer restoredLayer = liveLayerObject.AddComponent<PaperRenderStatsLayer>();
                     restoredLayer.bendableCardRenderer = bendableRenderer;
                     restoredLayer.bendable = bendable;
-                    restoredLayer.enabled = watermarkEnabled;
+                    restoredLayer.enabled = liveLayerEnabled;
                 }
             }
 
@@ -464,17 +463,16 @@ namespace DiskCardGame.Patches
         }
 
         /// <summary>
-        /// A target whose layer cannot be enabled, including a null target, leaves everything
+        /// A replacement whose layer cannot be enabled, including a null one, leaves everything
         /// unchanged and returns the current controller.
         /// </summary>
-        private CardAnimationController ActivateAnim(CardAnimationController target, Action<CardAnimationController> action)
+        private CardAnimationController ActivateAnim(CardAnimationController replacement, Action<CardAnimationController> action)
         {
-            if (!CanEnableStatsLayer(FindStatsLayer(target)))
+            if (!CanEnableStatsLayer(FindStatsLayer(replacement)))
             {
                 return activeAnim;
             }
 
-            CardAnimationController replacement = target;
             // Already active: only the caller's action runs, with no re-layout.
             if (replacement.enabled)
             {
@@ -508,8 +506,7 @@ namespace DiskCardGame.Patches
             // The giant offset is taken out of the previous position, and scale is reset to one.
             // Each branch below can then apply its own scale and giant offset to a known base. For
             // example, a giant at (-1.67, 0.3, 0) becomes (0, 0.82, 0).
-            Vector3 prevRotation = prevAnim != null ? prevAnim.cardRenderer.transform.localPosition : Vector3.zero;
-            Vector3 rendererPos = prevRotation;
+            Vector3 rendererPos = prevAnim != null ? prevAnim.cardRenderer.transform.localPosition : Vector3.zero;
             if (prevAnim is GiantCardAnimationController || prevAnim is GiantGravestoneCardAnimationController || prevAnim is GiantDiskCardAnimationController || prevAnim is GiantWizardCardAnimationController)
             {
                 rendererPos -= GIANT_RENDERER_POSITION;
@@ -537,8 +534,7 @@ namespace DiskCardGame.Patches
                 // matters.
                 if (paper is GiantCardAnimationController)
                 {
-                    Transform t = paper.cardRenderer.transform;
-                    t.localPosition += GIANT_RENDERER_POSITION;
+                    paper.cardRenderer.transform.localPosition += GIANT_RENDERER_POSITION;
                     // From unit scale this gives (4.4, 2.1, 1).
                     paper.cardRenderer.transform.localScale = Vector3.Scale(paper.cardRenderer.transform.localScale, GIANT_RENDERER_SCALE);
                     GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("Animation/Cards/PaperCards/Card_Giant");
@@ -621,8 +617,7 @@ namespace DiskCardGame.Patches
                 }
                 if (gravestone is GiantGravestoneCardAnimationController)
                 {
-                    Transform t = gravestone.cardRenderer.transform;
-                    t.localPosition += GIANT_RENDERER_POSITION;
+                    gravestone.cardRenderer.transform.localPosition += GIANT_RENDERER_POSITION;
                     gravestone.cardRenderer.transform.localScale = Vector3.Scale(gravestone.cardRenderer.transform.localScale, GIANT_RENDERER_SCALE);
                 }
 
@@ -691,8 +686,7 @@ namespace DiskCardGame.Patches
                 }
                 if (disk is GiantDiskCardAnimationController)
                 {
-                    Transform t = disk.cardRenderer.transform;
-                    t.localPosition += GIANT_RENDERER_POSITION;
+                    disk.cardRenderer.transform.localPosition += GIANT_RENDERER_POSITION;
                     disk.cardRenderer.transform.localScale = Vector3.Scale(disk.cardRenderer.transform.localScale, GIANT_RENDERER_SCALE);
                 }
 
@@ -725,8 +719,7 @@ namespace DiskCardGame.Patches
                 }
                 if (wizard is GiantWizardCardAnimationController)
                 {
-                    Transform t = wizard.cardRenderer.transform;
-                    t.localPosition += GIANT_RENDERER_POSITION;
+                    wizard.cardRenderer.transform.localPosition += GIANT_RENDERER_POSITION;
                     wizard.cardRenderer.transform.localScale = Vector3.Scale(wizard.cardRenderer.transform.localScale, GIANT_RENDERER_SCALE);
                     GetComponent<Animator>().runtimeAnimatorController = Resources.Load<RuntimeAnimatorController>("Animation/Cards/PaperCards/Card_Giant");
                 }
@@ -1351,8 +1344,6 @@ namespace DiskCardGame.Patches
             }
         }
 
-
-
         // Copy of PaperCardAnimationController.awake's effect code, but using the provided cardRenderer transform as the parent for the effects.
         private static GameObject GetOrAddPaperEffect(Transform parent, GameObject source)
         {
@@ -1431,7 +1422,7 @@ namespace DiskCardGame.Patches
         internal static float GetGiantRendererYOffset(CardAnimationController anim)
         {
             return anim is GiantCardAnimationController or GiantGravestoneCardAnimationController or GiantDiskCardAnimationController or GiantWizardCardAnimationController
-                ? CardAnimationControllerManager.GIANT_RENDERER_POSITION.y
+                ? GIANT_RENDERER_POSITION.y
                 : 0f;
         }
     }

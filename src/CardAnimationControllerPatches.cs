@@ -29,24 +29,24 @@ static class CardAnimationControllerPatches
 				return;
 			}
 
-			GameObject temp = new("WizardProjectileSource");
+			GameObject sourceObject = new("WizardProjectileSource");
 			// Kept inactive so the component added below doesn't run Awake or OnEnable on this
 			// bare object.
-			temp.SetActive(false);
-			temp.transform.SetParent(wizard.transform);
-			temp.transform.position = wizard.cardRenderer.bounds.center;
-			WizardBattle3DPortrait source = temp.AddComponent<WizardBattle3DPortrait>();
+			sourceObject.SetActive(false);
+			sourceObject.transform.SetParent(wizard.transform);
+			sourceObject.transform.position = wizard.cardRenderer.bounds.center;
+			WizardBattle3DPortrait source = sourceObject.AddComponent<WizardBattle3DPortrait>();
 			// The first gem in the cost picks the projectile type. An empty or missing list uses
 			// the fixed fallback.
 			source.gemType = wizard.Card.Info.gemsCost is List<GemType> gems && gems.Count > 0
 				? gems[0]
 				: (GemType)3;
 			source.projectilePrefab = prefab;
-			source.projectileSpawnPoint = temp.transform;
+			source.projectileSpawnPoint = sourceObject.transform;
 			source.PlayAttackAnimation(wizard.OnAttackImpact, attackPlayer, targetSlot);
 			// The keyframe handler is called directly so the projectile is fired now.
 			source.OnFireProjectileKeyframe();
-			UnityEngine.Object.Destroy(temp, 1f);
+			UnityEngine.Object.Destroy(sourceObject, 1f);
 		}
 	}
 
@@ -276,7 +276,6 @@ static class CardAnimationControllerPatches
 	{
 		if (__instance is GravestoneCardAnimationController)
 		{
-		    __instance.GetComponent<CardAnimationControllerManager>();
 			return;
 		}
 		if (__instance is WizardCardAnimationController wizard && wizard.WizardPortrait == null)
@@ -525,8 +524,8 @@ static class CardAnimationControllerPatches
 	[HarmonyPatch(typeof(GravestoneCardAnimationController), nameof(GravestoneCardAnimationController.PlayDeathAnimation))]
 	static IEnumerable<CodeInstruction> GravestonePlayDeathAnimation(IEnumerable<CodeInstruction> instructions)
 	{
-		MethodInfo method1 = AccessTools.PropertyGetter(typeof(CardAnimationController), nameof(CardAnimationController.PlayableCard));
-		MethodInfo method2 = AccessTools.PropertyGetter(typeof(UnityEngine.Random), nameof(UnityEngine.Random.value));
+		MethodInfo getPlayableCard = AccessTools.PropertyGetter(typeof(CardAnimationController), nameof(CardAnimationController.PlayableCard));
+		MethodInfo getRandomValue = AccessTools.PropertyGetter(typeof(UnityEngine.Random), nameof(UnityEngine.Random.value));
 
 		foreach (CodeInstruction instruction in instructions)
 		{
@@ -534,11 +533,11 @@ static class CardAnimationControllerPatches
 			// PlayableCard reads are redirected to Card. The operand changes on the instruction
 			// just yielded, which is the same object, so the change still reaches the emitted
 			// code.
-			if (instruction.Calls(method1))
+			if (instruction.Calls(getPlayableCard))
 			{
 				instruction.operand = AccessTools.PropertyGetter(typeof(CardAnimationController), nameof(CardAnimationController.Card));
 			}
-			else if (instruction.Calls(method2))
+			else if (instruction.Calls(getRandomValue))
 			{
 				// Drop the random value and push 1, so every check on it takes the same branch
 				// each time.
@@ -561,10 +560,10 @@ static class CardAnimationControllerPatches
 		// GetComponentInChildren<RenderStatsLayer>() becomes
 		// GetComponentsInChildren<PaperRenderStatsLayer>(true).FirstOrDefault(IsNotCanvasLayer).
 		// This is the same pick the death postfix makes with Array.Find.
-		MethodInfo method1 = AccessTools.Method(typeof(Component), nameof(Component.GetComponentInChildren), [], [typeof(RenderStatsLayer)]);
+		MethodInfo getStatsLayer = AccessTools.Method(typeof(Component), nameof(Component.GetComponentInChildren), [], [typeof(RenderStatsLayer)]);
 		foreach (CodeInstruction instruction in instructions)
 		{
-			if (instruction.Calls(method1))
+			if (instruction.Calls(getStatsLayer))
 			{
 				// 1 is the includeInactive argument. Labels and blocks move here so branches into
 				// the old call land on the new sequence.

@@ -11,7 +11,7 @@ internal static class CardModelSelection
     /// Holds, per temple, the controller for normal and giant cards and the playable and selectable
     /// prefab names under Prefabs/Cards/. Wizard reuses the Nature selectable prefab.
     /// </summary>
-    private static readonly Dictionary<CardTemple, (Type paper, Type giant, string playable, string selectable)> models =
+    private static readonly Dictionary<CardTemple, (Type normal, Type giant, string playable, string selectable)> models =
         new()
         {
             [CardTemple.Nature] = (typeof(PaperCardAnimationController), typeof(GiantCardAnimationController),
@@ -41,23 +41,23 @@ internal static class CardModelSelection
             return false;
 
         bool giant = playable && info.HasTrait(Trait.Giant);
-        animType = giant ? model.giant : model.paper;
-        string field = playable ? model.playable : model.selectable;
-        prefabPath = CardsPath + (giant && info.temple == CardTemple.Nature ? GiantPrefab : field);
+        animType = giant ? model.giant : model.normal;
+        string prefabName = playable ? model.playable : model.selectable;
+        prefabPath = CardsPath + (giant && info.temple == CardTemple.Nature ? GiantPrefab : prefabName);
         return true;
     }
 
     internal static bool IsKnownController(Type type)
     {
-        return models.Values.Any(model => model.paper == type || model.giant == type);
+        return models.Values.Any(model => model.normal == type || model.giant == type);
     }
 
     internal static GameObject GetBranchPrefab(Type animType, bool playable)
     {
-        // When nothing matches, FirstOrDefault returns the all-null default tuple, which the paper
+        // When nothing matches, FirstOrDefault returns the all-null default tuple, which the null
         // check detects. Only normal controllers match, never giant ones.
-        var model = models.Values.FirstOrDefault(candidate => candidate.paper == animType);
-        return model.paper is not null
+        var model = models.Values.FirstOrDefault(candidate => candidate.normal == animType);
+        return model.normal is not null
             ? Resources.Load<GameObject>(CardsPath + (playable ? model.playable : model.selectable))
             : null;
     }
