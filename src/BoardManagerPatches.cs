@@ -36,13 +36,13 @@ internal static class BoardManagerPatches
             yield break;
         }
 
-        foreach (WizardBattlePortraitSlot portrait in portraits.playerSlots
+        foreach (WizardBattlePortraitSlot slot in portraits.playerSlots
                      .Concat(portraits.opponentSlots))
         {
-            WizardBattlePortraitSlotPatches.ReleasePortrait(portrait);
-            portrait.statsPanelParent.gameObject.SetActive(false);
-            portrait.queueCardParent.gameObject.SetActive(false);
-            portrait.glowSlotParent.gameObject.SetActive(false);
+            WizardBattlePortraitSlotPatches.ReleasePortrait(slot);
+            slot.statsPanelParent.gameObject.SetActive(false);
+            slot.queueCardParent.gameObject.SetActive(false);
+            slot.glowSlotParent.gameObject.SetActive(false);
         }
         portraits.SetSlotsShown(false, false);
     }

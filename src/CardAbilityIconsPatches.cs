@@ -32,12 +32,12 @@ internal static class CardAbilityIconsPatches
         // Each closure takes the loaded mod flag plus this and info, and returns the value the
         // original then tests. Merge and totem flags stay set only when the paper option is on or
         // the card does not use paper modification icons.
-        CodeInstruction latchMergesEnabled =
+        CodeInstruction mergesEnabled =
             CodeInstruction.CallClosure<Func<bool, CardAbilityIcons, CardInfo, bool>>(
                 (flag, instance, info) => flag &&
                     (Plugin.Config.UsingPaperMergeAbilities ||
                      !UsesPaperModificationIcons(instance, info)));
-        CodeInstruction latchTotemsEnabled =
+        CodeInstruction totemsEnabled =
             CodeInstruction.CallClosure<Func<bool, CardAbilityIcons, CardInfo, bool>>(
                 (flag, instance, info) => flag &&
                     (Plugin.Config.UsingPaperTotemAbilities ||
@@ -54,13 +54,13 @@ internal static class CardAbilityIconsPatches
                         flag &= Plugin.Config.UsingDiskLatchAbility;
                         if (flag)
                         {
-                            CardAnimationControllerManager renderer =
+                            CardAnimationControllerManager manager =
                                 instance.GetComponentInParent<
                                     CardAnimationControllerManager>();
-                            if (renderer != null)
+                            if (manager != null)
                             {
                                 DiskCardAnimationController diskAnim =
-                                    renderer.AddAnim<DiskCardAnimationController>();
+                                    manager.AddAnim<DiskCardAnimationController>();
                                 if (diskAnim != null &&
                                     diskAnim.cardRenderer.TryGetComponent(
                                         out DiskRenderStatsLayer diskLayer))
@@ -89,7 +89,7 @@ internal static class CardAbilityIconsPatches
                 {
                     new CodeInstruction(OpCodes.Ldarg_0),
                     new CodeInstruction(OpCodes.Ldarg_1),
-                    new CodeInstruction(latchMergesEnabled)
+                    new CodeInstruction(mergesEnabled)
                 });
                 // Skips the three inserted instructions so they are not rescanned.
                 i += 3;
@@ -100,7 +100,7 @@ internal static class CardAbilityIconsPatches
                 {
                     new CodeInstruction(OpCodes.Ldarg_0),
                     new CodeInstruction(OpCodes.Ldarg_1),
-                    new CodeInstruction(latchTotemsEnabled)
+                    new CodeInstruction(totemsEnabled)
                 });
                 i += 3;
             }

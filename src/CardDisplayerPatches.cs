@@ -35,7 +35,7 @@ internal static class CardDisplayerPatches
             return true;
 
         // An empty set means every renderer below is forced off.
-        var baseTextDisplayers = Array.Empty<AbilityIconInteractable>();
+        var keptIcons = Array.Empty<AbilityIconInteractable>();
         var icons = __instance.GetComponentInChildren<CardAbilityIcons>(true);
         if (icons != null)
         {
@@ -55,31 +55,31 @@ internal static class CardDisplayerPatches
                         __instance.nameText.text = string.Empty;
                     // These icon groups stay visible on the layer that draws the borrowed icons.
                     // The name text is cleared so it is not drawn again there.
-                    baseTextDisplayers = icons.mergeIcons.Concat(icons.totemIcons).Concat(icons.emissiveTotemIcons)
+                    keptIcons = icons.mergeIcons.Concat(icons.totemIcons).Concat(icons.emissiveTotemIcons)
                         .ToArray();
                 }
                 else if (icons.latchIcon != null)
                 {
-                    baseTextDisplayers = [icons.latchIcon];
+                    keptIcons = [icons.latchIcon];
                 }
             }
         }
 
         var updatedRenderers = new List<(Renderer Renderer, bool OriginalValue, bool ForcedValue)>();
         var nameRenderer = __instance.nameText != null ? __instance.nameText.GetComponent<Renderer>() : null;
-        var menuOnlyRenderers = __instance.GetComponentsInChildren<Renderer>(true)
+        var renderers = __instance.GetComponentsInChildren<Renderer>(true)
             .Append(__instance.BaseRenderer)
             .Append(nameRenderer)
             .Append(__instance.nameGraphicRenderer)
             .Distinct();
-        foreach (var renderer in menuOnlyRenderers)
+        foreach (var renderer in renderers)
         {
             if (renderer == null)
                 continue;
 
             // The value is the forceRenderingOff value, so true hides the renderer. A renderer
             // stays visible only under one of the kept icon displayers.
-            bool visibilityValue = !baseTextDisplayers.Any(icon =>
+            bool visibilityValue = !keptIcons.Any(icon =>
                 icon != null && renderer.transform.IsChildOf(icon.transform));
             if (renderer.forceRenderingOff != visibilityValue)
             {

@@ -149,7 +149,7 @@ namespace DiskCardGame.Patches {
 				int bones = live ? readBones(playableCard) : info.BonesCost;
 				int energy = live ? playableCard.EnergyCost : info.EnergyCost;
 				List<GemType> gems = live ? readGems(playableCard) : info.GemsCost;
-				object card = live ? (object)playableCard : (object)info;
+				object card = live ? playableCard : info;
 				object fullCosts = (live ? liveCosts : previewCosts).Invoke(null, new object[] { card });
 				IEnumerable<object> costs = ((IEnumerable)fullCosts).Cast<object>();
 				if (live) {

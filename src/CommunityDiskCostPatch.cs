@@ -5,8 +5,6 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using BepInEx;
-using DiskCardGame;
-using DiskCardGame.Patches;
 using HarmonyLib;
 using UnityEngine;
 
@@ -41,11 +39,11 @@ namespace DiskCardGame.Patches
             private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
                 var additional = LegacyMethod("GenerateSingleAdditionalCostContainer", typeof(Card), typeof(int));
-                var bluePower = LegacyMethod("ResetBlueGemifyGem", typeof(Card), typeof(bool), typeof(bool));
-                return new[] { additional, bluePower }.Where(method => method != null);
+                var resetBlueGem = LegacyMethod("ResetBlueGemifyGem", typeof(Card), typeof(bool), typeof(bool));
+                return new[] { additional, resetBlueGem }.Where(method => method != null);
             }
 
-            private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
+            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
             {
                 var getPiece = FindMethod(__originalMethod.DeclaringType, "GetPiece", typeof(Card), typeof(string));
                 foreach (CodeInstruction instruction in instructions)
@@ -135,7 +133,7 @@ namespace DiskCardGame.Patches
                 getGemCostContainers(__0).RemoveAll(item => item?.Item3 == null);
             }
 
-            private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
+            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
             {
                 var getCard = FindMethod(__originalMethod.DeclaringType, "GetCard", typeof(RenderStatsLayer));
                 foreach (CodeInstruction instruction in instructions)
@@ -350,7 +348,7 @@ namespace DiskCardGame.Patches
         /// Otherwise it jumps to the cost-container path, whose gem lookups are redirected to
         /// clones this patch owns.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod, ILGenerator generator)
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod, ILGenerator generator)
         {
             var code = instructions.ToList();
             Type renderer = __originalMethod.DeclaringType;
@@ -381,18 +379,18 @@ namespace DiskCardGame.Patches
                 legacyCostLoader < 3 || !code[legacyCostLoader - 3].IsLdarg(0) || !code[legacyCostLoader - 2].IsLdloc() || !code[legacyCostLoader - 1].Calls(costCount))
                 return WarnInvalidRender(code);
 
-            int energyMenu = diskPieceCalls[0] - 2;
+            int energyLightsStart = diskPieceCalls[0] - 2;
             Type costCallback = typeof(Action<,>).MakeGenericType(typeof(CardInfo), costs);
             // The region replaced below runs from just after the last cost callback Invoke up to
             // the energy-light code. It must hold exactly two Count reads and no exception blocks,
             // because it is removed wholesale.
-            int callbackStart = code.FindLastIndex(energyMenu - 1, item => item.operand is System.Reflection.MethodInfo method && method.Name == "Invoke" && method.DeclaringType == costCallback) + 1;
-            int callbackEnd = energyMenu;
+            int callbackStart = code.FindLastIndex(energyLightsStart - 1, item => item.operand is System.Reflection.MethodInfo method && method.Name == "Invoke" && method.DeclaringType == costCallback) + 1;
+            int callbackEnd = energyLightsStart;
             if (callbackStart == 0 || callbackStart >= callbackEnd || code.GetRange(callbackStart, callbackEnd - callbackStart).Count(item => item.Calls(costCount)) != 2 ||
                 code.Skip(callbackStart).Take(callbackEnd - callbackStart).Any(item => item.blocks.Count != 0)) return WarnInvalidRender(code);
 
             int[] sourceFinds = Enumerable.Range(legacyCostLoader, code.Count - legacyCostLoader)
-                .Where(i => code[i].operand is System.Reflection.MethodInfo method && method.DeclaringType == typeof(System.Linq.Enumerable) && method.Name == "First" && method.IsGenericMethod && method.GetGenericArguments()[0] == costType)
+                .Where(i => code[i].operand is System.Reflection.MethodInfo method && method.DeclaringType == typeof(Enumerable) && method.Name == "First" && method.IsGenericMethod && method.GetGenericArguments()[0] == costType)
                 .ToArray();
             int[] gemCostLoaders = Enumerable.Range(legacyCostLoader, code.Count - legacyCostLoader)
                 .Where(i => code[i].Calls(getGemCostContainers))
@@ -438,28 +436,28 @@ namespace DiskCardGame.Patches
                     new CodeInstruction(OpCodes.Brfalse, skipFinds[index])
                 });
             }
-            var native = generator.DeclareLocal(typeof(object));
-            Label nativeLabel = generator.DefineLabel();
-            code[legacyCostLoader - 3].labels.Add(nativeLabel);
+            var nativeEnergy = generator.DeclareLocal(typeof(object));
+            Label costContainerPath = generator.DefineLabel();
+            code[legacyCostLoader - 3].labels.Add(costContainerPath);
             // Copies only opcode and operand, so the original keeps its labels. This reloads the
             // cost list itself, not its count.
-            var countLoader = new CodeInstruction(code[legacyCostLoader - 2].opcode, code[legacyCostLoader - 2].operand);
+            var costListLoader = new CodeInstruction(code[legacyCostLoader - 2].opcode, code[legacyCostLoader - 2].operand);
             var callbackBody = code.GetRange(callbackStart, callbackEnd - callbackStart);
-            var nativeCallback = new CodeInstruction(OpCodes.Ldarg_0);
+            var nativeCheck = new CodeInstruction(OpCodes.Ldarg_0);
             // Labels of the removed instructions move to the new first instruction so branches
             // into the region still resolve.
-            nativeCallback.labels.AddRange(callbackBody.SelectMany(item => item.labels));
+            nativeCheck.labels.AddRange(callbackBody.SelectMany(item => item.labels));
             code.RemoveRange(callbackStart, callbackBody.Count);
             // When ShouldUseNativeCosts is false, control jumps to the cost-container path.
             // Otherwise previous costs are hidden and execution falls into the energy-light code.
-            code.InsertRange(callbackStart, new[] { nativeCallback, countLoader, new CodeInstruction(OpCodes.Ldloc, native), CodeInstruction.Call(typeof(CommunityDiskCostPatch), nameof(ShouldUseNativeCosts)), new CodeInstruction(OpCodes.Brfalse, nativeLabel), new CodeInstruction(OpCodes.Ldarg_0), CodeInstruction.Call(typeof(CommunityDiskCostPatch), nameof(HidePreviousCosts)) });
+            code.InsertRange(callbackStart, new[] { nativeCheck, costListLoader, new CodeInstruction(OpCodes.Ldloc, nativeEnergy), CodeInstruction.Call(typeof(CommunityDiskCostPatch), nameof(ShouldUseNativeCosts)), new CodeInstruction(OpCodes.Brfalse, costContainerPath), new CodeInstruction(OpCodes.Ldarg_0), CodeInstruction.Call(typeof(CommunityDiskCostPatch), nameof(HidePreviousCosts)) });
             // Keeps a reference to the freshly built native energy entry so IsNativeCostOnly can
             // compare against it.
-            code.InsertRange(energyVisibility + 2, new[] { new CodeInstruction(OpCodes.Dup), new CodeInstruction(OpCodes.Stloc, native) });
+            code.InsertRange(energyVisibility + 2, new[] { new CodeInstruction(OpCodes.Dup), new CodeInstruction(OpCodes.Stloc, nativeEnergy) });
             return code;
         }
 
-        private static System.Collections.Generic.List<CodeInstruction> WarnInvalidRender(System.Collections.Generic.List<CodeInstruction> code)
+        private static List<CodeInstruction> WarnInvalidRender(List<CodeInstruction> code)
         {
             Debug.LogWarning("3DRenderer: unrecognized Community Patch Disk cost renderer.");
             return code;
@@ -499,10 +497,10 @@ namespace DiskCardGame.Patches
         /// True for an empty list, or for one holding only the native energy entry, compared by
         /// reference.
         /// </summary>
-        private static bool IsNativeCostOnly(System.Collections.IList costs, object nativeEnergy) =>
+        private static bool IsNativeCostOnly(IList costs, object nativeEnergy) =>
             costs.Count == 0 || nativeEnergy != null && costs.Count == 1 && costs[0] == nativeEnergy;
 
-        private static bool ShouldUseNativeCosts(Card card, System.Collections.IList costs, object nativeEnergy)
+        private static bool ShouldUseNativeCosts(Card card, IList costs, object nativeEnergy)
         {
             // Without an upper gem container gem costs cannot be placed, so the native display is
             // used.

@@ -12,7 +12,7 @@ namespace DiskCardGame.Patches;
 [HarmonyPatch(typeof(CardDisplayer), nameof(CardDisplayer.DisplayInfo))]
 internal static class CommunityPaperCostPatch
 {
-    private static MethodInfo formatCost;
+    private static MethodInfo finalCostSprite;
     private static object oversizedDecal;
 
     internal static bool AppliesInCurrentAct =>
@@ -22,13 +22,13 @@ internal static class CommunityPaperCostPatch
     {
         // Cleared first so that a failed check leaves AppliesInCurrentAct false.
         oversizedDecal = null;
-        formatCost = CommunityPatchCompatibility.FindMethod(
+        finalCostSprite = CommunityPatchCompatibility.FindMethod(
             "CardCostRender", "FinalCostSprite", null);
-        var parameters = formatCost?.GetParameters();
+        var parameters = finalCostSprite?.GetParameters();
         // Only a FinalCostSprite taking a CardInfo, a PlayableCard, an enum with
         // OversizedCostDecal and an int, and returning a Sprite, is used. Otherwise the patch
         // applies only to draw the canvas cost, whose own builder the canvas patch skips.
-        if (formatCost?.ReturnType != typeof(Sprite) || parameters.Length != 4 ||
+        if (finalCostSprite?.ReturnType != typeof(Sprite) || parameters.Length != 4 ||
             parameters[0].ParameterType != typeof(CardInfo) ||
             parameters[1].ParameterType != typeof(PlayableCard) ||
             !parameters[2].ParameterType.IsEnum ||
@@ -55,14 +55,14 @@ internal static class CommunityPaperCostPatch
         // The call is rewritten in place. Arguments 1 and 2 are pushed before it and take its
         // labels, so branches to the call still run them. The displayer already on the stack
         // becomes DisplayPaperCost's first argument.
-        var branchTargets = code[call];
+        var setCostCall = code[call];
         code.InsertRange(call,
         [
-            new CodeInstruction(OpCodes.Ldarg_1).MoveLabelsFrom(branchTargets),
+            new CodeInstruction(OpCodes.Ldarg_1).MoveLabelsFrom(setCostCall),
             new CodeInstruction(OpCodes.Ldarg_2),
         ]);
-        branchTargets.opcode = OpCodes.Call;
-        branchTargets.operand = AccessTools.Method(typeof(CommunityPaperCostPatch),
+        setCostCall.opcode = OpCodes.Call;
+        setCostCall.operand = AccessTools.Method(typeof(CommunityPaperCostPatch),
             nameof(DisplayPaperCost));
         return code;
     }
@@ -82,7 +82,7 @@ internal static class CommunityPaperCostPatch
         else if (displayer is CardDisplayer3D && displayer.costRenderer != null &&
             AppliesInCurrentAct && CardRenderCameraPatches.IsMainPaperRequest(info))
         {
-            var sprite = (Sprite)formatCost.Invoke(null,
+            var sprite = (Sprite)finalCostSprite.Invoke(null,
                 [info.baseInfo, playableCard, oversizedDecal, 28]);
             CostSpriteOwner.Assign(displayer.costRenderer, sprite);
         }

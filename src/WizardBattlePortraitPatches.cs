@@ -202,10 +202,10 @@ internal static class WizardBattlePortraitPatches
         private static IEnumerable<CodeInstruction> Transpiler(
             IEnumerable<CodeInstruction> instructions)
         {
-            MethodInfo original = AccessTools.Method(
+            MethodInfo slotImpact = AccessTools.Method(
                 typeof(WizardBattlePortraitSlot), nameof(WizardBattlePortraitSlot.PlayProjectileImpact));
             return Transpilers.MethodReplacer(
-                instructions, original,
+                instructions, slotImpact,
                 AccessTools.Method(typeof(WizardBattlePortraitPatches), nameof(PlayProjectileImpact)));
         }
     }
