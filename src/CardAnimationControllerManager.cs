@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
+using DiskCardGame;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -1422,7 +1423,7 @@ namespace DiskCardGame.Patches
         internal static float GetGiantRendererYOffset(CardAnimationController anim)
         {
             return anim is GiantCardAnimationController or GiantGravestoneCardAnimationController or GiantDiskCardAnimationController or GiantWizardCardAnimationController
-                ? GIANT_RENDERER_POSITION.y
+                ? CardAnimationControllerManager.GIANT_RENDERER_POSITION.y
                 : 0f;
         }
     }

@@ -112,7 +112,7 @@ public static class CardRenderCameraPatches
         if (info?.FieldType != typeof(CardRenderInfo) ||
             code.Count(item => item.Calls(main)) != 1 || code.Count(item => item.Calls(emission)) != 1)
         {
-            Debug.LogWarning("3DRenderer: could not locate both snapshot texture assignments.");
+            Debug.LogWarning($"3DRenderer: could not locate both snapshot texture assignments.");
             return code;
         }
 

@@ -14,7 +14,8 @@ internal static class CardSpawnerPatches
     [HarmonyPatch(nameof(CardSpawner.SpawnPlayableCard))]
     private static IEnumerable<CodeInstruction> SpawnPlayableCard(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
     {
-        var playable = AccessTools.PropertyGetter(typeof(CardSpawner), nameof(CardSpawner.PlayableCardPrefab));
+        var playable = AccessTools.PropertyGetter(typeof(CardSpawner), nameof(
+            CardSpawner.PlayableCardPrefab));
         var giant = AccessTools.PropertyGetter(typeof(CardSpawner), nameof(CardSpawner.GiantPlayableCardPrefab));
         return CardModelSelection.SelectAtInstantiation(instructions,
             x => x.Calls(playable) || x.Calls(giant),

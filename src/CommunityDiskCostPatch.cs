@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using DiskCardGame;
+using DiskCardGame.Patches;
 using HarmonyLib;
 using UnityEngine;
 
@@ -43,7 +45,7 @@ namespace DiskCardGame.Patches
                 return new[] { additional, resetBlueGem }.Where(method => method != null);
             }
 
-            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
+            private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
             {
                 var getPiece = FindMethod(__originalMethod.DeclaringType, "GetPiece", typeof(Card), typeof(string));
                 foreach (CodeInstruction instruction in instructions)
@@ -133,7 +135,7 @@ namespace DiskCardGame.Patches
                 getGemCostContainers(__0).RemoveAll(item => item?.Item3 == null);
             }
 
-            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
+            private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod)
             {
                 var getCard = FindMethod(__originalMethod.DeclaringType, "GetCard", typeof(RenderStatsLayer));
                 foreach (CodeInstruction instruction in instructions)
@@ -348,7 +350,7 @@ namespace DiskCardGame.Patches
         /// Otherwise it jumps to the cost-container path, whose gem lookups are redirected to
         /// clones this patch owns.
         /// </summary>
-        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod, ILGenerator generator)
+        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions, System.Reflection.MethodBase __originalMethod, ILGenerator generator)
         {
             var code = instructions.ToList();
             Type renderer = __originalMethod.DeclaringType;
@@ -390,7 +392,7 @@ namespace DiskCardGame.Patches
                 code.Skip(callbackStart).Take(callbackEnd - callbackStart).Any(item => item.blocks.Count != 0)) return WarnInvalidRender(code);
 
             int[] sourceFinds = Enumerable.Range(legacyCostLoader, code.Count - legacyCostLoader)
-                .Where(i => code[i].operand is System.Reflection.MethodInfo method && method.DeclaringType == typeof(Enumerable) && method.Name == "First" && method.IsGenericMethod && method.GetGenericArguments()[0] == costType)
+                .Where(i => code[i].operand is System.Reflection.MethodInfo method && method.DeclaringType == typeof(System.Linq.Enumerable) && method.Name == "First" && method.IsGenericMethod && method.GetGenericArguments()[0] == costType)
                 .ToArray();
             int[] gemCostLoaders = Enumerable.Range(legacyCostLoader, code.Count - legacyCostLoader)
                 .Where(i => code[i].Calls(getGemCostContainers))
@@ -457,7 +459,7 @@ namespace DiskCardGame.Patches
             return code;
         }
 
-        private static List<CodeInstruction> WarnInvalidRender(List<CodeInstruction> code)
+        private static System.Collections.Generic.List<CodeInstruction> WarnInvalidRender(System.Collections.Generic.List<CodeInstruction> code)
         {
             Debug.LogWarning("3DRenderer: unrecognized Community Patch Disk cost renderer.");
             return code;
@@ -497,10 +499,10 @@ namespace DiskCardGame.Patches
         /// True for an empty list, or for one holding only the native energy entry, compared by
         /// reference.
         /// </summary>
-        private static bool IsNativeCostOnly(IList costs, object nativeEnergy) =>
+        private static bool IsNativeCostOnly(System.Collections.IList costs, object nativeEnergy) =>
             costs.Count == 0 || nativeEnergy != null && costs.Count == 1 && costs[0] == nativeEnergy;
 
-        private static bool ShouldUseNativeCosts(Card card, IList costs, object nativeEnergy)
+        private static bool ShouldUseNativeCosts(Card card, System.Collections.IList costs, object nativeEnergy)
         {
             // Without an upper gem container gem costs cannot be placed, so the native display is
             // used.

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace DiskCardGame
 {
@@ -41,8 +40,8 @@ namespace DiskCardGame
             Config.UsingWizard3DPortraits = base.Config.Bind("Renderer", "Using Wizard 3D Portraits", true, "Use Wizard portraits and slot stats on both sides of non-Magnificus boards.").Value;
 
             ApplyPatches();
-            SceneManager.sceneLoaded += OnSceneLoaded;
-            SceneManager.sceneUnloaded += OnSceneUnloaded;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += OnSceneLoaded;
+            UnityEngine.SceneManagement.SceneManager.sceneUnloaded += OnSceneUnloaded;
 
             Logger.LogInfo($"Loaded {NAME} {VERSION}");
         }
@@ -50,18 +49,18 @@ namespace DiskCardGame
         private static void ApplyPatches()
         {
             // Redirect only the unavailable managed dependency; Unity bundles mscorlib.
-            AppDomain.CurrentDomain.AssemblyResolve += ResolveEmitAssembly;
+            System.AppDomain.CurrentDomain.AssemblyResolve += ResolveEmitAssembly;
             try
             {
                 harmony.PatchAll(typeof(Plugin).Assembly);
             }
             finally
             {
-                AppDomain.CurrentDomain.AssemblyResolve -= ResolveEmitAssembly;
+                System.AppDomain.CurrentDomain.AssemblyResolve -= ResolveEmitAssembly;
             }
         }
 
-        private static Assembly ResolveEmitAssembly(object sender, ResolveEventArgs args)
+        private static Assembly ResolveEmitAssembly(object sender, System.ResolveEventArgs args)
         {
             // Answer only for this assembly's request of that one name, and only when the core
             // library is mscorlib. Otherwise return null so other resolvers can try.
@@ -73,11 +72,11 @@ namespace DiskCardGame
             return typeof(object).Assembly;
         }
 
-        private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        private void OnSceneLoaded(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
         {
             // Additive loads keep the cameras that are already set up. Only single-mode loads
             // rebuild them.
-            if (mode == LoadSceneMode.Additive)
+            if (mode == UnityEngine.SceneManagement.LoadSceneMode.Additive)
                 return;
 
             // Every slot starts as the scene's own camera, one per CardTemple value; only the
@@ -252,7 +251,7 @@ namespace DiskCardGame
             }
         }
 
-        private void OnSceneUnloaded(Scene scene)
+        private void OnSceneUnloaded(UnityEngine.SceneManagement.Scene scene)
         {
             // Scenes that had no render camera were never registered, so they have nothing to
             // release.
@@ -263,8 +262,8 @@ namespace DiskCardGame
             }
         }
 
-        private readonly Dictionary<Scene, Patches.SceneSnapshotTextures> snapshotTexturesByScene
-            = new Dictionary<Scene, Patches.SceneSnapshotTextures>();
+        private readonly Dictionary<UnityEngine.SceneManagement.Scene, Patches.SceneSnapshotTextures> snapshotTexturesByScene
+            = new Dictionary<UnityEngine.SceneManagement.Scene, Patches.SceneSnapshotTextures>();
 
         public static class Config
         {
